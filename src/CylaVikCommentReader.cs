@@ -24,6 +24,7 @@ namespace CylaVik.Reader{
         /// While this is null, WndProc leaves painting to the base control.
         /// </summary>
         internal Palette Colors;
+        static readonly bool OnMono=Type.GetType("Mono.Runtime")!=null;
         [DllImport("user32.dll")] static extern IntPtr BeginPaint(IntPtr hwnd,out PaintInfo info);
         [DllImport("user32.dll")] static extern bool EndPaint(IntPtr hwnd,ref PaintInfo info);
         [DllImport("user32.dll")] static extern bool GetComboBoxInfo(IntPtr hwnd,ref ComboInfo info);
@@ -87,6 +88,10 @@ namespace CylaVik.Reader{
         /// </summary>
         protected override void WndProc(ref Message m){
             if((m.Msg==WM_PAINT||m.Msg==WM_PRINTCLIENT||m.Msg==WM_PRINT)&&Colors!=null&&!IsDisposed&&Width>=8&&Height>=8){
+                // Mono's message loop hangs unless its own paint start runs, and its messages carry
+                // no Windows device context, so there the base paints first and the field is drawn
+                // over it.
+                if(OnMono){base.WndProc(ref m);if(m.Msg==WM_PAINT)using(Graphics g=CreateGraphics())PaintField(g);return;}
                 // A non-zero WParam is a device context supplied by the sender, so the field is
                 // drawn into it directly.
                 if(m.WParam!=IntPtr.Zero){using(Graphics g=Graphics.FromHdc(m.WParam))PaintField(g);m.Result=IntPtr.Zero;return;}

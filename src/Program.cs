@@ -1,7 +1,6 @@
 /*
  * Builds the main reader window and runs its speech queue. Comments are added to a bounded queue
- * together with a hash key, and one async loop takes them out one at a time. For each item the
- * loop warms the engine, speaks with the chosen engine, then plays any avatar or appearance step.
+ * together with a hash key, and one async loop (ReadQueue) takes them out one at a time.
  * The fields `warming` and `reading` hold the cancel sources for the current step, so that
  * `StopAudio` can interrupt the step. The layout methods build a table of rows and tabs, and mount
  * the test and overlay pages only the first time they are opened.
@@ -27,7 +26,7 @@ namespace CylaVik.Reader
     {
         /// <summary>
         /// Empties the queue and cancels any warm-up or speech in progress. `Cancel` does not clear
-        /// `warming` or `reading`; only `Drain`'s finally blocks do that. So the check below still
+        /// `warming` or `reading`; only `ReadQueue`'s finally blocks do that. So the check below still
         /// sees a step that was interrupted.
         /// </summary>
         void StopAudio(bool keepIdle = false)
@@ -57,89 +56,14 @@ namespace CylaVik.Reader
                 pending.Enqueue(new Utterance { Text = policy.Prepare(text), Scope = scope, Slot = slot });
             }
             UpdateCount();
-            // Only one `Drain` loop runs at a time. While it is playing, it picks up newly queued
+            // Only one `ReadQueue` loop runs at a time. While it is playing, it picks up newly queued
             // items itself.
-            if (!playing) Drain();
+            if (!playing) ReadQueue();
         }
 
-        /// <summary>
-        /// Processes the queue until it is empty or the form is closing. A failed or cancelled item
-        /// only skips to the next one; it never ends the loop.
-        /// </summary>
-        async void Drain()
-        {
-            if (closing) return;
-            playing = true; UpdateCount();
-            while (!closing && pending.Count > 0) {
-                Utterance item = pending.Dequeue();
-                LiveSlot ownerSlot = item.Slot;
-                CancellationTokenSource warm;
-                // The warm-up gets a cancellable source only when the lab engine is in use or the
-                // shown look loads assets. Otherwise it runs with `CancellationToken.None` and
-                // `StopAudio` cannot interrupt it.
-                if (prefs.UseLab(lab) || shownLook.RequestsAssetLoad) {
-                    warm = new CancellationTokenSource();
-                    warming = warm; state("準備中…");
-                } else warm = null;
-                try {
-                    await (warm == null
-                        ? lab.WarmFastAsync(item.Scope, CancellationToken.None)
-                        : lab.WarmFastAsync(item.Scope, warm.Token));
-                } catch { continue; }
-                finally { if (ReferenceEquals(warming, warm)) warming = null; }
-                // Skips the item when the form is closing or a stop came during the warm-up. A
-                // stopped item is then never spoken.
-                if (closing || (warm != null && warm.IsCancellationRequested)) continue;
-                CancellationTokenSource cts = new CancellationTokenSource();
-                reading = cts; UpdateButtons(); state("読み上げ中…");
-                try {
-                    // Three engine paths: the lab plays by scope key; the Windows engine creates a
-                    // new synthesizer per item on the thread pool with the saved volume and voice;
-                    // the third prepares playback, synthesizes a WAV and plays it.
-                    if (prefs.UseLab(lab)) await lab.FastAsync(item.Scope, cts.Token);
-                    else if (prefs.Engine == "Windows 標準") await Task.Run(delegate { using (SpeechSynthesizer s = new SpeechSynthesizer()) { s.SetOutputToDefaultAudioDevice(); s.Volume = prefs.Volume; s.SelectVoice(prefs.Voice); s.Speak(item.Text); } }, cts.Token);
-                    else {
-                        int p = vv.PreparePlayback(prefs);
-                        // A non-zero preparation result skips the item. The `continue` also skips
-                        // the avatar step and the idle-timer restart below.
-                        if (p != 0) { notice("声またはMYVC構成が正しくありません。再取得してください。"); continue; }
-                        byte[] wav = await vv.SynthesizeAsync(item.Text, prefs.Voice, prefs.Speed, prefs.PitchSemitones, cts.Token);
-                        // A stop that arrives during synthesis discards the audio before it plays.
-                        if (cts.IsCancellationRequested) continue;
-                        int r = vv.Play(wav);
-                        // Result 2 gets its own message. Any other non-zero code is shown as is,
-                        // so 5 becomes "再生失敗（5）".
-                        if (r != 0) notice(r == 2 ? "MYVCによる補正と読み上げに失敗しました。" : ("再生失敗（" + r + "）"));
-                    }
-                } catch (Exception ex) { if (!cts.IsCancellationRequested) notice(ex is OperationCanceledException ? "取り消しました" : "音声合成に失敗しました。"); }
-                finally { if (ReferenceEquals(reading, cts)) reading = null; }
-                string assetState = null;
-                // An item queued for a live slot uses that slot's look. Otherwise it uses the look
-                // now shown.
-                IOverlayRenderer look = ownerSlot == null ? shownLook : ownerSlot.Look;
-                // Avatar and appearance steps run only if the speech was not stopped. They use
-                // `CancellationToken.None`, so `StopAudio` cannot cut them short.
-                if (!cts.IsCancellationRequested && look is NijijiAppearance) {
-                    try {
-                        lab.ConfigureAvatar(look as NijijiAppearance);
-                        // The text returned here, or an exception message, replaces the normal
-                        // status text.
-                        assetState = await lab.PlayAvatarAsync(item.Scope, CancellationToken.None);
-                    } catch (Exception ex) { assetState = ex.Message; }
-                } else if (!cts.IsCancellationRequested && look != null && look.RequestsAssetLoad) {
-                    try { await lab.ApplyAppearanceAsync(look, CancellationToken.None); } catch (Exception ex) { assetState = ex.Message; }
-                }
-                UpdateLabCaption();
-                // `Stop` then `Start` restarts the idle timer's full interval after every item.
-                idle.Stop(); idle.Start(); UpdateCount(); UpdateButtons(); state(assetState ?? (Ready() ? "待受中" : "停止中"));
-            }
-            // Reached when the queue is empty or the form is closing. After this, the next
-            // `Enqueue` starts a new loop.
-            playing = false; UpdateCount();
-        }
 
         /// <summary>
-        /// `closing` is set first, so a `Drain` that resumes from an await exits instead of
+        /// `closing` is set first, so a `ReadQueue` that resumes from an await exits instead of
         /// starting another item. Connections, tools, updates and loading are cancelled before
         /// audio is stopped and the engines are disposed.
         /// </summary>

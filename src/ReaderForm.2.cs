@@ -3,8 +3,8 @@
  * update checks and installs, comment intake (history, overlay and speech), and the small tool
  * dialogs, including serial-code sign-up in an embedded browser. Incoming comments go through
  * ReceiveComment, which records them, marks history dirty and starts the flush timer, so saves are
- * batched rather than written per comment. The update path runs NewerRelease, then CheckUpdate,
- * then InstallUpdate, and finishes with a one-shot closing hook that launches the staged updater.
+ * batched rather than written per comment. EnableUpdates hooks the update checks to the button,
+ * the timer and the first Shown.
  * ApplyLook rebuilds the palette, and SetConnection recolours the status with it, so the look must
  * be applied before status colours appear.
  */
@@ -180,78 +180,13 @@ namespace CylaVik.Reader {
             base.Dispose(disposing);
         }
         /// <summary>
-        /// Three triggers all call CheckUpdate with apply set to true: the button, the timer and
-        /// the first Shown. So each one installs a found release straight away.
+        /// The button checks and installs, the timer and the first Shown check silently.
         /// </summary>
         internal void EnableUpdates(HttpClient client) {
             updateClient = client; updateLife = new();
-            update.Click += async (_, _) => {
-                try {
-                    await CheckUpdate(true);
-                } catch { Notice("更新できません"); update.Text = "更新確認"; update.Enabled = true; }
-            };
-                updateTimer.Tick += async (_, _) => { try { await CheckUpdate(true); } catch { if (!closing) Notice("更新できません"); } };
-            Shown += async (_, _) => { try { await CheckUpdate(true); } catch { if (!closing) Notice("更新できません"); } };
-        }
-        /// <summary>
-        /// Returns null (treated as up to date) when the feed has no Content-Length or a size
-        /// outside 1 byte to 100 &lt;&lt; 20 = 104,857,600 bytes.
-        /// </summary>
-        async Task<ReaderRelease> NewerRelease() {
-            using var response = await updateClient.GetAsync(ReaderUpdate.Feed, updateLife.Token);
-            response.EnsureSuccessStatusCode(); long bytes = response.Content.Headers.ContentLength ?? 0;
-            if (bytes < 1 || bytes > 100 << 20) return null;
-            return ReaderUpdate.Available(await response.Content.ReadAsByteArrayAsync(), VersionText());
+            update.Click += UpdateClick; updateTimer.Tick += UpdateTimerTick; Shown += (_, _) => StartUpdateChecks();
         }
         void Notice(string message) { updateNotice.Text = message; tips.SetToolTip(updateNotice, message); }
-        /// <summary>
-        /// The final status only replaces the checking message if nothing else has changed the
-        /// notice while the request was in flight.
-        /// </summary>
-        async Task CheckUpdate(bool apply = false) {
-            Notice("更新確認中"); var release = await NewerRelease();
-            if (updateNotice.Text == "更新確認中") Notice(release == null ? "最新です" : "新しいバージョン " + release.Version);
-            if (release == null) {
-                // With no newer release, staged leftovers are tidied off the UI thread. A failure
-                // there still reports up to date, with a note.
-                if (apply) try { await Task.Run(() => ReaderUpdate.DiscardStaged(AppDomain.CurrentDomain.BaseDirectory, new Version(VersionText()))); } catch { Notice("最新です（古い更新の片づけに失敗）"); }
-                return;
-            }
-            // In check-only mode the release is parked on the button's Tag for a later click.
-            if (!apply) { update.Tag = release; update.Text = "更新をダウンロード / v" + release.Version; return; }
-            await InstallUpdate(release);
-        }
-        async Task InstallUpdate(ReaderRelease release) {
-            update.Enabled = false; Notice("ダウンロード中");
-            // Up to four attempts. After failures 1 to 3 it waits 2 s, 4 s and 6 s, and after the
-            // fourth it re-enables the button and gives up.
-            for (int i = 1; ; i++) try {
-                byte[] bytes;
-                using (var download = await updateClient.GetAsync(release.Url, updateLife.Token)) {
-                    download.EnsureSuccessStatusCode(); bytes = await download.Content.ReadAsByteArrayAsync(); }
-                byte[] hash; using (var sha = SHA256.Create()) hash = sha.ComputeHash(bytes);
-                // The download must match both the published size and the SHA-256 hash, or the
-                // attempt counts as failed and is retried.
-                if (bytes.LongLength != release.Size || !hash.SequenceEqual(release.Hash))
-                    throw new InvalidDataException("checksum");
-                Notice("更新ファイルを確認中");
-                string staged = await Task.Run(() => ReaderUpdate.Stage(AppDomain.CurrentDomain.BaseDirectory, bytes, release.Version));
-                Notice("post-exit を確認中");
-                // Staging only counts as done once the staged updater is confirmed reachable;
-                // otherwise the attempt fails.
-                if (!await Task.Run(() => ReaderUpdate.PostExitReachable(staged, release.Version)))
-                    throw new InvalidOperationException("staged updater unavailable");
-                validUpdate = true;
-                update.Text = "再起動して更新 / v" + release.Version; update.Tag = release;
-                Notice("ダウンロード完了：再起動で適用"); FormClosingEventHandler first = null;
-                // A one-shot closing hook: it unsubscribes itself first, skips if another handler
-                // already cancelled, and if the updater cannot start it cancels the close so the
-                // app stays open with the button re-enabled.
-                first = (_, args) => { FormClosing -= first; if (!args.Cancel) try { StartStagedUpdate(staged); } catch { Notice("更新を開始できません"); update.Enabled = true; validUpdate = false; args.Cancel = true; } };
-                FormClosing += first;
-                return;
-            } catch { if (i == 4) { update.Enabled = true; Notice("更新できません"); return; } Notice("更新できません：再試行 " + i); await Task.Delay(2000 * i, updateLife.Token); }
-        }
         /// <summary>
         /// updateLife is non-null only after EnableUpdates, so the token is cancelled and the
         /// client disposed only when updates were enabled.
@@ -390,7 +325,7 @@ namespace CylaVik.Reader {
             using var dialog = ToolDialog("設定", 350, showDevices ? 211 : 119);
             var t = showDevices ? ToolRows(dialog, 46, 46, 46, 46) : ToolRows(dialog, 46, 46);
             t.Controls.Add(Command("デザイン", () => { OpenDesign(dialog); palette.PaintControls(dialog); }), 0, 0);
-            if (showDevices) t.Controls.Add(Command("シリアルコード入力", () => OpenSerialDialog(dialog)), 0, 1);
+            if (showDevices) t.Controls.Add(Command("シリアルコード入力", RegisterThisPc), 0, 1);
             if (showDevices) t.Controls.Add(Command("プラン・端末管理", () => ReaderLiveAccess.ShowAccountOptions(dialog)), 0, 2);
             t.Controls.Add(Command("開発者支援（ブラウザーで開く）", () => {
                 try {
@@ -401,109 +336,6 @@ namespace CylaVik.Reader {
                 }
             }), 0, showDevices ? 3 : 1);
             ShowTool(dialog, this);
-        }
-        void OpenSerialDialog(Form owner) {
-            using var dialog = ToolDialog("シリアルコード入力", 580, 570);
-            // Minimum and starting sizes are clamped to the owner screen's working area so the
-            // dialog fits on small displays.
-            var screen = Screen.FromControl(owner).WorkingArea;
-            dialog.MinimumSize = new(Math.Min(360, screen.Width), Math.Min(340, screen.Height));
-            dialog.Size = new(Math.Min(dialog.Width, screen.Width), Math.Min(dialog.Height, screen.Height));
-            var t = ToolRows(dialog, 66, -100, 42);
-            var status = LabelAt("H3LIVEの登録画面を開いています…", null); status.AccessibleName = "シリアル登録の状態";
-            var body = new Panel { Dock = DockStyle.Fill };
-            var retry = new ToneButton(); StyleButton(retry, "もう一度試す");
-            var close = Command("閉じる", dialog.Close); retry.Visible = false;
-            t.Controls.Add(status, 0, 0); t.Controls.Add(body, 0, 1); t.Controls.Add(Actions(retry, close), 0, 2);
-            dialog.CancelButton = close;
-            // attempt identifies the current run. alive() lets callbacks from an earlier run, or
-            // from a closed or hidden dialog, do nothing.
-            object attempt = null;
-            Action run = () => {
-                attempt = new object(); object current = attempt;
-                bool alive() => ReferenceEquals(attempt, current) && !dialog.IsDisposed && dialog.Visible;
-                retry.Visible = false; status.Text = "H3LIVEの登録画面を開いています…";
-                body.Visible = false; close.Focus();
-                // The provisioning request is created off the UI thread; a faulted creation leaves
-                // the status unchanged.
-                Task.Run(() => ProvisioningRequest.Create(ReaderLiveAccess.CurrentAppUserId))
-                    .ContinueWith(created => {
-                        if (created.IsFaulted || !alive()) return;
-                        var provisioning = created.Result;
-                        void openSignIn() {
-                            if (!alive()) return;
-                            ReaderLiveAccess.AbortProvisioningAttempt();
-                            var analysis = new WebView2(); body.Controls.Add(analysis); analysis.BringToFront();
-                            analysis.EnsureCoreWebView2Async().ContinueWith(init => {
-                                BeginInvoke(() => {
-                                    // Every branch that bails out disposes the browser it created,
-                                    // so failed attempts leave nothing behind.
-                                    if (!alive()) { analysis.Dispose(); return; }
-                                    if (init.IsFaulted) { analysis.Dispose(); retry.Visible = true; status.Text = "ブラウザーの準備に失敗しました。"; return; }
-                                    try {
-                                        var settings = analysis.CoreWebView2.Settings;
-                                        // These settings turn off autofill, password saving,
-                                        // context menus, accelerator keys, host objects and zoom,
-                                        // and require reputation checks.
-                                        settings.IsGeneralAutofillEnabled = false; settings.IsPasswordAutosaveEnabled = false;
-                                        settings.AreDefaultContextMenusEnabled = false; settings.AreBrowserAcceleratorKeysEnabled = false;
-                                        settings.AreHostObjectsAllowed = false; settings.IsPinchZoomEnabled = false;
-                                        settings.IsStatusBarEnabled = false;
-                                        settings.IsBuiltInErrorPageEnabled = false; settings.IsZoomControlEnabled = false;
-                                        settings.IsReputationCheckingRequired = true;
-                                        // New windows are always refused, with a status message.
-                                        analysis.CoreWebView2.NewWindowRequested += (_, e) => { e.Handled = true; status.Text = "支援ページは新しいウィンドウで開きません。"; };
-                                        // Any navigation that FollowNavigation does not answer
-                                        // with Allow is cancelled.
-                                        analysis.CoreWebView2.NavigationStarting += (_, e) => { if (ReaderLiveAccess.FollowNavigation(e.Uri) != ReaderLiveAccess.NavigationDecision.Allow) e.Cancel = true; };
-                                    } catch (Exception) {
-                                        analysis.Dispose(); retry.Visible = true; status.Text = "ブラウザーの設定に失敗しました。";
-                                        return;
-                                    }
-                                    VisualBrowser surface = new VisualBrowser(analysis);
-                                    // completed ensures the Complete handler tears the browser
-                                    // down only once, even if it fires again.
-                                    bool completed = false;
-                                    surface.Complete += (_, e) => {
-                                        if (completed) return; completed = true;
-                                        body.Controls.Remove(analysis); surface.Dispose(); analysis.Dispose();
-                                        // On success the dialog closes on the UI thread, but only
-                                        // if this run is still current.
-                                        if (e.Successful) BeginInvoke(() => { if (alive()) dialog.Close(); });
-                                        else { retry.Visible = true; status.Text = e.Reason == ProvisioningFailureReason.ReservationMissing
-                                            ? "登録情報が確認できませんでした。もう一度試してください。"
-                                            : "登録に失敗しました。時間をおいてもう一度試してください。";
-                                            body.Visible = true; retry.Focus(); }
-                                    };
-                                    surface.ShowLegal();
-                                    // Provisioning is armed only after the legal page is shown,
-                                    // and uses the request's id, claim token and cancellation
-                                    // token.
-                                    ReaderLiveAccess.ArmProvisioning(
-                                        ReaderLiveAccess.CurrentAppUserId, provisioning.RequestId,
-                                        provisioning.ClaimTokenBytes, provisioning.CancellationToken, surface);
-                                }); });
-                        }
-                        // open's callback restarts the sign-in surface only when every result it
-                        // reports completed successfully. Otherwise it does nothing, and a failure
-                        // to reopen offers retry.
-                        open(provisioning.SignInUri, resultFired => BeginInvoke(() => {
-                            if (!alive() || resultFired.Any(r => !r.IsCompletedSuccessfully)) return;
-                            try { ReaderLiveAccess.AbortProvisioningAttempt(); openSignIn(); }
-                            catch (Exception) {
-                                retry.Visible = true; status.Text = "ブラウザーを開けませんでした。";
-                                body.Visible = true;
-                            }
-                        }));
-                        openSignIn();
-                    }, TaskContinuationOptions.ExecuteSynchronously);
-            };
-            // The first attempt starts when the dialog is shown; retry starts a new attempt, which
-            // invalidates the old one.
-            retry.Click += (_, _) => run(); dialog.Shown += (_, _) => run();
-            // Closing the dialog always aborts any provisioning attempt in progress.
-            dialog.FormClosing += (_, _) => ReaderLiveAccess.AbortProvisioningAttempt();
-            ShowTool(dialog, owner);
         }
         /// <summary>
         /// editable switches adding, deleting and editing together. Columns fill the width and

@@ -141,10 +141,9 @@ namespace CylaVik.Reader {
    var state = LabelAt("", null);
    var probe = Command("表示テスト", () => { var o=overlay; if (o != null) o.Publish("コメント表示テスト"); });
    var settingsButton = Command("表示設定", () => { EventHandler validate=null;
-    // The `Shown` handler removes itself, so the shape-lock recalculation and minimum-size setup
-    // run once.
-    using (var editor=ToolDialog("コメントの表示設定",800,660)) { editor.MinimumSize=new Size(480,340); editor.Shown += validate=delegate{ RecalculateShapeLock();
-     using(var g=editor.CreateGraphics()) ShapeLockMinimumSize(editor, g); editor.Shown -= validate; }; editor.ShowDialog(this); } });
+    // The `Shown` handler removes itself, so the settings page is opened once.
+    using (var editor=ToolDialog("コメントの表示設定",800,660)) { editor.MinimumSize=new Size(480,340); editor.Shown += validate=delegate{ OpenNicoSettings(editor);
+     editor.Shown -= validate; }; editor.ShowDialog(this); } });
    bool expanded=false;
    var advanced=new ToneButton(); StyleButton(advanced, "詳細設定");
    // The height is set explicitly because the layout is docked at the top of a scrolling panel.

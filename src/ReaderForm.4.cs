@@ -1,8 +1,6 @@
 /*
  * Manages the reader window's live side: the slot tabs and connect button, one connection run per
- * slot, and the web-based comment and gift log windows. StartLiveConnection prepares access,
- * retries until ApplyConnection accepts the result, then listens until the slot's token is
- * cancelled. Each received comment goes through RecordSuikaLog into suikaLog, and a timer sends
+ * slot, and the web-based comment and gift log windows. Each received comment goes through RecordSuikaLog into suikaLog, and a timer sends
  * only the changes to each open log page. Each log page talks back through LogRequest, which must
  * receive one message from a page before that page can get pushes. Window placement and per-role
  * log options are read from and written to suikaLog's settings.
@@ -105,71 +103,6 @@ namespace CylaVik.Reader {
       Text+="（開発版）";update.Text="開発版（手動更新）";update.Enabled=false;
       tips.SetToolTip(update,"この開発版は専用の設定フォルダーを使います。");
     }
-    /// <summary>
-    /// One run per connection attempt. Every exit, whether normal, cancelled or failed, ends in
-    /// StopConnection for the slot, so the slot never keeps a stale connection.
-    /// </summary>
-    async void StartLiveConnection(LiveSlot slot,LivePlatform platform,Uri live,string video,ReaderLiveAccess.ConnectionPrompts prompts){
-      try{
-        var playerPage=live.AbsoluteUri;string referer=playerPage;string cookie=null;string fallback;
-        // Each comment's notification sound is mixed from prefs.Sound and loaded with the slot's
-        // token, so it stops together with the slot.
-        Func<Comment,Task<byte[]>>sound=c=>ReaderSounds.Load(ReaderSounds.Mix(prefs.Sound,c),new[]{library.List()},slot.Token);
-        SetConnection("準備中");
-        ConfigureNico(null);
-        // A TikTok ticket loader is created only for hosts ending in tiktok.com. Other hosts pass
-        // null.
-        Func<Task<ServiceApi.TikTokTicket>>tikTokTicket=live.Host.EndsWith("tiktok.com",StringComparison.OrdinalIgnoreCase)
-          ?()=>TikTokBrowserTicket.Load(this,live,prompts.Retry,slot.Token):(Func<Task<ServiceApi.TikTokTicket>>)null;
-        var access=ReaderLiveAccess.ForConnection(settings,get=>ReadUri(live,get),get=>ReadCookie(live,get),
-          prompts,sameOwner:true);
-        bool managedSignedOut=access.SignedOutReason!=null;
-        // The slot may have been disconnected while access was being prepared. In that case the
-        // run ends quietly.
-        if(slot.Connection==null||slot.Connection.IsCancellationRequested)return;
-        // When access reports a signed-out reason, the slot's resident browser window must connect
-        // first. With no video id given, the id is looked up from the path after its first two
-        // characters, prefixed with "@". If the window is not connected afterwards, a
-        // connection-cancelled exception ends the run.
-        if(managedSignedOut){
-          var managedCookie=access.Cookie;slot.ManagedConnectionCookie=managedCookie;
-          var video2=video;var window=slot.Window;if(video2.Length==0)using(var http=ServiceApi.Http(null)){video2=ServiceApi.YouTubeLive(http,"@"+live.AbsolutePath.Substring(2)
-            ,referer,()=>managedSignedOut&&slot.ManagedInteractionCookie!=managedCookie,cancel:slot.Token).GetAwaiter().GetResult();}
-          playerPage=ServiceApi.Watch(video2);referer=playerPage;cookie=managedCookie;
-          window.ShowDialog(this,playerPage,cookie,access.SignedOutDetail??"この枠の常駐ブラウザーには未ログイン状態の共通の保存配置を使います。"
-            ,ServiceApi.AllowTrustedPlayerUri,ServiceApi.ShouldSkipControl,null,
-            new[]{ServiceApi.WatchedLiveUri(video2)},new[]{ServiceApi.LiveScope,"accounts.google.com",ServiceApi.ClubScope});
-          if(!window.Connected)throw ReaderLiveAccess.CreateConnectionCancelled();
-          managedSignedOut=false;
-        }
-        string kind;
-        // Connect fills in the referer, cookie, kind, fallback and video by reference. The loop
-        // repeats after access.Retry until ApplyConnection accepts the result.
-        while(true){access.Connect(ref referer,ref cookie,out kind,out fallback,out video,slot.Token);if(ApplyConnection(slot,kind,fallback))break;access.Retry();}
-        SetConnection("接続済み");
-        // WhenAny returns whichever finishes first: the listener, or a delay that only ends when
-        // the slot token is cancelled. Unwrap and await then rethrow that task's fault or
-        // cancellation. Both received-comment callbacks marshal to the UI thread before recording.
-        // The signed-out callback disconnects the slot and reports true only when sign-out
-        // occurred.
-        using(var http2=ServiceApi.Http(cookie))
-          await Task.WhenAny(ServiceApi.Listen(this,platform.Key,http2,live,referer,video,SetConnection,c=>Invoke(new Action(()=>RecordSuikaLog(c))),sound,()=>null,c=>Invoke(new Action(()=>RecordSuikaLog(c))),signedOut=>(bool)Invoke(new Func<bool>(()=>{if(!signedOut)return false;StopSlotAudio(slot);StopConnection(slot,false);Note("Google でログアウトされたため、YouTube の接続を切断しました。",true);return true;})),tikTokTicket,slot.Id,cookie,slot.Token),
-            Task.Delay(-1,slot.Token)).Unwrap();
-        StopConnection(slot,false);
-      }catch(OperationCanceledException){
-        // A missing StopReason means nothing asked the slot to stop, so the user is told the
-        // connection was interrupted. A requested stop stays silent.
-        var interrupted=slot.StopReason==null;StopConnection(slot,false);
-        if(interrupted)NoteUnlessClosing("接続は中断されました。再度選択して「接続」を押してください。");
-      }
-      catch(Exception ex){
-        // Messages from connection-cancelled and InvalidOperationException are shown as they are.
-        // HTTP failures and every other exception get fixed wording. The dialog appears only for
-        // the selected slot and not while closing.
-        string message=ex is ReaderLiveAccess.ConnectionCancelled_?ex.Message:ex is HttpRequestException?"通信を完了できませんでした。":ex is InvalidOperationException?ex.Message:"コメントを受信できませんでした。時間をおいて再度お試しください。";
-        StopConnection(slot,false);
-        if(slot==selectedSlot&&!closing)Error("接続できませんでした。",message,MessageBoxButtons.OK);}
-    }
     void InitializeSuikaLog(){
       suikaLog=new SuikaLogState(toolDir);
       suikaLog.VoiceChoices=()=>library.List().ToDictionary(v=>v.Id,v=>v.Name);
@@ -240,31 +173,10 @@ namespace CylaVik.Reader {
       // Removal on FormClosed keeps logViews limited to open windows. The page starts loading only
       // once the window is shown.
       window.FormClosed+=(sender,args)=>{logViews.Remove(view);};
-      window.Shown+=(sender,args)=>StartLogPage(view);
+      window.Shown+=(sender,args)=>ShowLogPage(view);
       // Position and size are saved on close only if the page has already sent a request.
       window.FormClosing+=(sender,args)=>{if(view.Post==null||window.IsDisposed)return;var values=new Dictionary<string,object>{{"x",window.Location.X},{"y",window.Location.Y},{"width",window.Width},{"height",window.Height}};SuikaLogState state=suikaLog;state.Handle(new Dictionary<string,object>{{"action","settings"},{"scope",suikaLog.Scope},{"values",values}},role,SpeakComment);suikaLog=state;};
       window.Show(this);
-    }
-    /// <summary>
-    /// Setup order: WebView2 initialization under a timeout, the virtual host mapped to the
-    /// extracted assets, the handlers attached, then navigation. Any failure, including asset
-    /// extraction, becomes a note unless the form is closing.
-    /// </summary>
-    async void StartLogPage(LogView view){
-      var web=new WebView2{Dock=DockStyle.Fill};view.Window.Controls.Add(web);
-      try{await web.WithTimeout(ServiceApi.Bounded(ServiceApi.WebViewInitializeTimeout)
-        ,"コメントログの表示準備が完了しませんでした。");web.CoreWebView2.SetVirtualHostNameToFolderMapping(BrowserLiveWindow.AssetHost,PrepareLogAssets(),CoreWebView2HostResourceAccessKind.Allow);
-        // This handler removes itself on first completion. It injects the bridge script and then
-        // passes the role's full state to window.suikaLogLive, so later navigations do not inject
-        // twice.
-        EventHandler<CoreWebView2NavigationCompletedEventArgs> loaded=null;loaded=async(sender,args)=>{web.NavigationCompleted-=loaded;try{await web.CoreWebView2.ExecuteScriptAsync(logBridge);await web.CoreWebView2.ExecuteScriptAsync("window.suikaLogLive("+Json.Codec().Serialize(suikaLog.Handle(new Dictionary<string,object>{{"action","state"}},view.Role,SpeakComment))+")");}catch(Exception ex){if(!closing)Note(ex.Message,true);}};web.NavigationCompleted+=loaded;
-        // Replies go back to the page as JSON web messages. LogRequest also stores this reply as
-        // the view's Post.
-        EventHandler<CoreWebView2WebMessageReceivedEventArgs> message=(sender,args)=>LogRequest(view,args.WebMessageAsJson,result=>web.CoreWebView2.PostWebMessageAsJson(result));
-        web.CoreWebView2.WebMessageReceived+=message;
-        // The role is passed in the query string, so one page serves both main and gift windows.
-        web.CoreWebView2.Navigate(new Uri(BrowserLiveWindow.AssetHostUrl+"desktop/comment-log.html?v="+view.Role).AbsoluteUri);
-      }catch(Exception ex){if(!closing)Note(ex.Message,true);}
     }
     void SetLogOptions(string role,Dictionary<string,object>values){SuikaLogState state=suikaLog;state.Handle(new Dictionary<string,object>{{"action","settings"},{"scope",suikaLog.Scope},{"values",values}},role,SpeakComment);}
     /// <summary>
@@ -307,47 +219,7 @@ namespace CylaVik.Reader {
       internal void MousePassThrough(bool value){if(PassThrough==value)return;PassThrough=value;int style=GetWindowLong(Handle,-20);const int noActivate=0x08000000;const int layered=0x00080000;const int transparent=0x00000020;SetWindowLong(Handle,-20,value?style|layered|transparent|noActivate:style&~(transparent|noActivate));}
     }
 
-    static void PlayOnDevice(byte[] b,int v,string dev,CancellationToken t){Audio.Play(b,v,t,dev);}
-    void IdleTick(object s,EventArgs e){idle.Stop();if(!playing)lab.Stop();}
-    void ConnectClick(object s,EventArgs e){ToggleConnection(selectedSlot);}
-    void StopClick(object s,EventArgs e){StopAudio(false);Note("現在の読み上げと順番待ちを停止しました。",false);}
-    void EnabledChanged(object s,EventArgs e){if(!enabled.Checked)StopAudio(false);else Warm();Save();}
-    void OptionChanged(object s,EventArgs e){Save();}
-    void VolumeChanged(object s,EventArgs e){amount.Text=volume.Value+"%";Save();}
-    /// <summary>
-    /// The voice id is stored per engine index. For engine 1, restoringMode is set while the saved
-    /// mode is restored, so LabModeChanged ignores that change. When engine 1 shows a string item
-    /// and the list has more than one item, playback stops and the stored choice is cleared.
-    /// </summary>
-    void VoiceChanged(object s,EventArgs e){
-      Voice selected=voices.SelectedItem as Voice; if(selected!=null){
-      prefs.Selected[engines.SelectedIndex]=selected.Id;
-      if(engines.SelectedIndex==1){restoringMode=true;try{labMode.SelectedIndex=prefs.ModeFor(selected.Id);}finally{restoringMode=false;}}
-      StopAudio(engines.SelectedIndex==1&&labMode.SelectedIndex>0);Save();Warm();}else if(engines.SelectedIndex==1&&voices.SelectedItem is string&&voices.Items.Count>1){StopAudio(false);prefs.Selected[1]="";Save();}UpdateButtons();}
-    void LabModeChanged(object s,EventArgs e){
-      Voice selected=voices.SelectedItem as Voice;if(restoringMode||engines.SelectedIndex!=1||selected==null)return;
-      prefs.SetMode(selected.Id,labMode.SelectedIndex);StopAudio(labMode.SelectedIndex>0);Save();Warm();}
-    async void EngineChanged(object s,EventArgs e){StopAudio(false);lab.Stop();Save();await LoadVoices();}
-    void AudioOutputsDropDown(object s,EventArgs e){RefreshAudioOutputs(false);}
-    /// <summary>
-    /// The default device is saved as empty id and name. restoringOutputs keeps programmatic list
-    /// changes from being saved. A missing device is reported as a warning only when nothing is
-    /// playing.
-    /// </summary>
-    void AudioOutputChanged(object s,EventArgs e){
-      if(restoringOutputs)return;AudioOutputDevice selected=audioOutputs.SelectedItem as AudioOutputDevice;if(selected==null)return;
-      prefs.AudioOutputDeviceId=selected.IsDefault?"":selected.Id;prefs.AudioOutputDeviceName=selected.IsDefault?"":selected.Name;
-      tips.SetToolTip(audioOutputs,selected.Label);Save();if(!playing)Note(selected.Missing?"選択中の音声出力先が接続されていません。出力先を選び直してください。":"音声出力先："+selected.Label,selected.Missing);
-    }
-    void RefreshOutputsClick(object s,EventArgs e){RefreshAudioOutputs(false);AudioOutputDevice selected=audioOutputs.SelectedItem as AudioOutputDevice;if(selected!=null&&!playing)Note(selected.Missing?"選択中の音声出力先が接続されていません。出力先を選び直してください。":"音声出力先を更新しました："+selected.Label,selected.Missing);}
-    async void ReloadVoicesClick(object s,EventArgs e){RefreshAudioOutputs(false);await LoadVoices();}
-    /// <summary>
-    /// HomeForm is checked before Close. Open runs with the executable path only if that form was
-    /// absent or hidden.
-    /// </summary>
-    void CloseClick(object s,EventArgs e){Form home=Application.OpenForms["HomeForm"];bool showHome=home==null||home.Visible==false;Close(); if(showHome)Open(Application.ExecutablePath);}
-    static List<Voice> WindowsVoices(){return Audio.WindowsVoices();}
-    List<Voice> LibraryVoices(){return library.List();}
+    static List<Voice> LocalVoices(){return Audio.WindowsVoices();}
     sealed class Utterance{internal string Text;internal string Scope;internal LiveSlot Slot;}
   }
 }

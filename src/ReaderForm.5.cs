@@ -21,17 +21,7 @@ namespace CylaVik.Reader
 {
     internal sealed partial class ReaderForm : Form
     {
-        async void LoadUi()
-        {
-            await Import();
-        }
-
-        async void ShowHelp()
-        {
-            await Forget();
-        }
-
-        async void Initial()
+        async Task Initial()
         {
             initial = false;
             RestoreOverlay();

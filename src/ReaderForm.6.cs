@@ -80,7 +80,6 @@ internal sealed partial class ReaderForm : Form
         Form dialog = null;
         try
         {
-            SwitchPage("pageConnections");
             dialog = new Form
             {
                 Text = "端末を登録",
@@ -226,7 +225,7 @@ internal sealed partial class ReaderForm : Form
             string access = null;
             // The granted access value is captured into `access` before the listener callback
             // runs, and the YouTube listener uses it.
-            await ReaderLiveAccess.Run(this, ShowAccessStatus, delegate { StopSlotAudio(slot); }, job.Token, prompts,
+            await ReaderLiveAccess.Run(this, NoteUnlessClosing, delegate { StopSlotAudio(slot); }, job.Token, prompts,
             platform == LivePlatform.YouTube,
             delegate(string granted) { access = granted; },
             async delegate(CancellationToken token)
@@ -277,4 +276,21 @@ internal sealed partial class ReaderForm : Form
         catch (OperationCanceledException) { if (!closing && !job.IsCancellationRequested) Note(platform.Name + "の接続がタイムアウトしました。", true); }
         finally { slot.Connection = null; slot.ActiveLabel = null; slot.ActiveTarget = null; slot.Status = "未接続"; job.Dispose(); if (!closing) RefreshLiveSlots(); }
     }
+
+    private Color Ink => palette.Ink;
+
+    private static ToneButton PageButton(string text, bool primary) => new ToneButton { Text = text, Primary = primary };
+
+    /// <summary>
+    /// Reads a message aloud as if it were a comment from `name`, through the same filters as
+    /// comments.
+    /// </summary>
+    private void ReadComment(string name, string text) => SpeakComment(new Comment { Name = name, Text = text, Stamps = new Stamp[0] });
+
+    private void RecheckRuntime() { runtime = runtimeOverride ?? Lab.FindRuntime(); }
+
+    /// <summary>
+    /// Called by the ring once the device starts playing a streamed comment, on the ring's thread.
+    /// </summary>
+    private void RingDrained() { if (!closing && IsHandleCreated) BeginInvoke((Action)(() => { if (!closing) Note("読み上げ中", false, null); })); }
 }

@@ -4,8 +4,8 @@
  * up to five live input panels. The constructor loads preferences, reading rules and the voice
  * engines from the profile folder, builds the layout, and attaches handlers. Each handler writes
  * its change back through Save, which does nothing while the initial flag is set or the window is
- * closing. Voice lists load asynchronously through LoadVoices, where engine index 1 means the lab
- * engine and any other index means the Voicevox engine. Connecting a panel starts every configured
+ * closing. Voice lists load asynchronously through LoadVoices, where engine index 0 means the
+ * system voices, 1 the lab engine and 2 the Voicevox engine. Connecting a panel starts every configured
  * panel at once, and disconnecting one removes only that panel's queued comments and playback.
  */
 using System;
@@ -261,12 +261,12 @@ namespace CylaVik.Reader {
             // Reloads the current engine's voices and keeps the selected voice when it is still
             // listed.
             reload.Click += async (s, e) => { RecheckRuntime(); await LoadVoices(voices.SelectedItem as Voice == null ? "" : ((Voice)voices.SelectedItem).Id); };
-            import.Click += async (s, e) => await Import();
-            forget.Click += async (s, e) => await Forget();
+            import.Click += async (s, e) => await ChooseLabVoice();
+            forget.Click += async (s, e) => await ForgetLabVoice();
             // Voices load once the window is shown; queued comments then play when reading is
             // enabled and a voice is ready, or else the lab engine is warmed when the reading box
             // is checked.
-            Shown += async (s, e) => { await LoadVoices(prefs.Selected[prefs.Engine]); if (prefs.Enabled && Ready() && pending.Count > 0) { PlayNext(); } else if (enabled.Checked) { Warm(); } };
+            Shown += async (s, e) => { await Initial(); if (prefs.Enabled && Ready() && pending.Count > 0) { ReadQueue(); } else if (enabled.Checked) { Warm(); } };
             UpdateCount();
             UpdateButtons();
         }
@@ -343,15 +343,6 @@ namespace CylaVik.Reader {
         /// </summary>
         string Mode() { var index = labMode.SelectedIndex; return index >= 1 && index <= 3 ? new[] { "legacy", "xvector", "icl", "priority" }[index] : "legacy"; }
 
-        /// <summary>
-        /// Each call stores a new token so a later stop can cancel the latest warm-up; failures are
-        /// ignored because warming only prepares the engine ahead of use.
-        /// </summary>
-        async void Warm() {
-            warming = new CancellationTokenSource(); var token = warming.Token;
-            try { await lab.WarmAsync(Mode(), prefs.Seed, prefs.Origin, token); }
-            catch (Exception) { }
-        }
         bool Save() {
             // Returns false without writing while the constructor is still running or the window
             // is closing, so handlers fired by setup or teardown leave the file untouched.
@@ -366,69 +357,6 @@ namespace CylaVik.Reader {
             catch (IOException) { Note("設定を保存できませんでした。"); }
             catch (UnauthorizedAccessException) { Note("設定を保存できませんでした。"); }
             return false;
-        }
-        async Task LoadVoices(string choose) {
-            loading = new CancellationTokenSource(); var token = loading.Token; voices.Items.Clear();
-            try {
-                List<object> values;
-                // Lab voices are listed only when a runtime exists, followed by one LabRecipe
-                // entry; every other case asks the Voicevox engine.
-                if (engines.SelectedIndex == 1 && runtime != null) {
-                    var local = await lab.Voices(token); var keep = new List<object>();
-                    foreach (var value in local) { keep.Add(value); }
-                    keep.Add(new LabRecipe(Path.Combine(toolDir, "voice-features")));
-                    values = keep;
-                } else { values = await vv.Voices(token); }
-                foreach (var value in values) { voices.Items.Add(value); }
-                int index = -1;
-                string wanted = choose == null ? "" : choose.Trim();
-                // Only Voice entries are compared against the trimmed id, so the LabRecipe entry
-                // can only be selected as the first-item fallback.
-                for (int i = 0; i < voices.Items.Count; i++) {
-                    var value = voices.Items[i] as Voice;
-                    if (value != null && value.Id == wanted) { index = i; break; }
-                }
-                if (index >= 0) { voices.SelectedIndex = index; } else if (voices.Items.Count > 0) { voices.SelectedIndex = 0; }
-                UpdateButtons();
-                // The longer first-run hint for the lab is shown once and then remembered; the
-                // Voicevox hint is counted and is replaced by a shorter message after three
-                // showings.
-                if (engines.SelectedIndex == 1) { if (prefs.LocalNoteShown) { Note(voices.Items.Count > 0 ? "ボイスラボの声を確認しました。" : "利用できる声がありません。"); } else { prefs.LocalNoteShown = true; Save(); Note(voices.Items.Count > 0 ? "ボイスラボの声を確認しました。初回は思い出す処理に時間がかかります。" : "利用できる声がありません。"); } }
-                else if (voices.Items.Count > 0 && prefs.VoiceNoteCount >= 3) { Note("声ができるまで待ってください。"); }
-                else if (voices.Items.Count > 0) { prefs.VoiceNoteCount++; Save(); Note("声におまかせを読み上げて、手が空いたあと声を選んでください。"); }
-                else { Note("利用できる声がありません。"); }
-            }
-            catch (OperationCanceledException) { }
-            catch (Exception exception) { if (!token.IsCancellationRequested) { Note(exception.Message, true, exception.Message); voices.SelectedIndex = -1; UpdateButtons(); } }
-        }
-        async Task Import() {
-            RecheckRuntime();
-            var directory = AppInfo.UserProfile("voice-imports");
-            var dialog = new ImportDialog(new Uri(vv.Origin, "engine_manifest.json").ToString(), AppExecutableNear("bradelix-voice-packager.exe"), directory);
-            if (dialog.ShowDialog(this) != DialogResult.OK) { dialog.Dispose(); return; }
-            // Installing waits for the queued comments to finish first, so the voice list does not
-            // change while comments are still waiting.
-            if (dialog.Result != null && pending.Count > 0) { await FinishBefore("声を追加するため現在の順番待ちを終えてから開始します。"); }
-            var values = dialog.Result; dialog.Dispose(); if (values == null) { return; }
-            try {
-                if (pending.Count > 0) { await FinishBefore("声を追加するため現在の順番待ちを終えてから開始します。"); }
-                Note("声を追加しています。");
-                var voice = await library.Install(values.Owner, values.File, values.License, values.Publish, values.Credit);
-                // The engine follows the kind of pack installed, and the new voice becomes that
-                // engine's saved choice before the list is reloaded.
-                prefs.Engine = voice.IsLab ? SpeechEngine.Lab : SpeechEngine.Voicevox;
-                prefs.Selected[prefs.Engine] = voice.Id; Save(); engines.SelectedIndex = prefs.Engine;
-                await LoadVoices(voice.Id); Note("「" + voice.DisplayName + "」を追加しました。");
-            } catch (Exception exception) { Note(exception.Message, true, exception.Message); }
-        }
-        async Task Forget() {
-            var value = voices.SelectedItem as Voice;
-            // Only imported lab voices can be removed; built-in and Voicevox voices are refused
-            // with a note.
-            if (value == null || !value.Import || !value.IsLab) { Note("選んだ声はリーダーから削除できません。"); return; }
-            if (MessageBox.Show(this, "「" + value.DisplayName + "」をリーダーから削除しますか？", "声パックを削除", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) { return; }
-            try { await library.Forget(value.Id); await LoadVoices(""); Note("声パックを削除しました。"); }
-            catch (Exception exception) { Note(exception.Message, true, exception.Message); }
         }
         void ToggleConnection(LiveSlot slot) {
             if (closing) { return; }
@@ -449,7 +377,7 @@ namespace CylaVik.Reader {
                     if (item == slot || !string.IsNullOrEmpty(item_box)) { started = true; if (item == slot) { Note("YouTube接続は準備中です。"); } }
                     continue; } item_video = YouTubeChat.VideoId(item_box); }
                 else { item_bot = item_platform.Address(item_box); }
-                if (item_bot != null || item_video != null) { started = true; StartLiveConnection(item, item_platform, item_bot, item_video, prompts); }
+                if (item_bot != null || item_video != null) { started = true; Connect(item, item_platform, item_bot, item_video, prompts); }
             }
             // When no panel had a usable address, the clicked panel's browser settings open
             // instead.

@@ -59,7 +59,7 @@ namespace CylaVik.Reader
                                 // In this branch audio is played while it is generated: each chunk
                                 // goes through the tuning into the ring. A null result means
                                 // everything was already played, so the loop moves on without
-                                // calling PlayWave.
+                                // calling output.
                                 if (engine == 1 && labMode.SelectedIndex > 0)
                                 {
                                     var mode = Mode();
@@ -67,7 +67,7 @@ namespace CylaVik.Reader
                                     {
                                         using (var ring = new WaveRing(vol, RingDrained, 24000, 1, outDeviceId))
                                         {
-                                            var tuning = new PlaybackTuning(24000, 1, pitch, speed, pcm => ring.Write(pcm));
+                                            var tuning = new PlaybackTuning(24000, 1, pitch, speed, pcm => ring.Write(pcm, c.Token));
                                             byte[] result = await lab.Request(part, v, mode, false, chunk => tuning.Push(chunk), c.Token, job.Scope).ConfigureAwait(false);
                                             // Finish is only reached on the tuning for a null
                                             // result, flushing what it still holds before the ring
@@ -80,18 +80,18 @@ namespace CylaVik.Reader
                                     if (wave == null) continue;
                                 }
                                 else if (engine == 0)
-                                    wave = await Task.Run(() => SapiWave(part, v));
+                                    wave = await Task.Run(() => Audio.WindowsWave(part, v.Id, c.Token));
                                 else if (engine == 1)
-                                    wave = await Task.Run(() => LabWave(part, v, c.Token));
+                                    wave = await lab.Generate(part, v, c.Token);
                                 else
-                                    wave = await voicevox.Generate(part, v, c.Token);
+                                    wave = await vv.Generate(part, v, c.Token);
                                 c.Token.ThrowIfCancellationRequested();
                                 if (closing) break;
                                 Note("読み上げ中", false, null);
-                                // Playing always goes through PlayWave on a worker thread, so the
+                                // Playing always goes through output on a worker thread, so the
                                 // next phrase is not generated until this one has finished
                                 // playing.
-                                await Task.Run(() => PlayWave(wave, vol, outDeviceId, c.Token));
+                                await Task.Run(() => output(wave, vol, outDeviceId, c.Token));
                             }
                             if (!closing) Note("待機中", false, null);
                         }
@@ -200,7 +200,7 @@ namespace CylaVik.Reader
                     // manual call.
                     if (closing || (!apply && updating)) return;
                     updateTimer.Interval = 14400000;
-                    // ready is set before InstallUpdate, so an install failure shows the
+                    // ready is set before PerformUpdate, so an install failure shows the
                     // update-failed message rather than the check-failed one.
                     ready = release != null;
                     update.UpdateAvailable = ready;
@@ -208,7 +208,7 @@ namespace CylaVik.Reader
                     update.Invalidate();
                     tips.SetToolTip(update, ready ? "バージョン " + release.Version + " に更新して再起動します。接続と読み上げは停止します。" : UpdateHint);
                     if (ready && apply)
-                        await InstallUpdate(release);
+                        await PerformUpdate(release);
                     else if (ready)
                         Notice("リーダー " + release.Version + " に更新できます。");
                     else if (apply)

@@ -105,18 +105,6 @@ namespace CylaVik.Reader
         /// </summary>
         internal sealed class ConnectionPrompts { internal bool ActivationAttempted; internal bool PlanOffered; }
 
-        internal static Task TikFinity(Form owner, Action<string> status, Action stop,
-            Uri uri, Action<string> state, Action<Comment> receive, CancellationToken token,
-            Action<Dictionary<string, object>> extra = null)
-        {
-            // Passes the ChatClient listen call to Run, so it starts only after the entitlement
-            // check allows it.
-            return Run(owner, status, stop, token, delegate(CancellationToken t)
-            {
-                return new ChatClient().Listen(uri, state, receive, t, extra);
-            });
-        }
-
         internal static Task<bool> Run(Form owner, Action<string> notify, Action stop, CancellationToken token,
             Func<CancellationToken, Task> listen)
         {
