@@ -74,7 +74,9 @@ namespace CylaVik.Reader {
                     int pitch = TakeAdjustment(raw, "PitchSemitones", MinPitch, MaxPitch, 0);
                     int speed = TakeAdjustment(raw, "SpeedPercent", MinSpeed, MaxSpeed, 100);
                     string audioId = TakeString(raw, "AudioOutputDeviceId"), audioName = TakeString(raw, "AudioOutputDeviceName");
-                    var v = codec.ConvertToType<Prefs>(raw);
+                    // Mono's ConvertToType cannot fill arrays from parsed JSON, so the rest goes
+                    // back through text.
+                    var v = codec.Deserialize<Prefs>(codec.Serialize(raw));
                     // unknown or malformed enum/list fields must not brick later startups.
                     if (v != null) { v.PitchSemitones = pitch; v.SpeedPercent = speed; v.AudioOutputDeviceId = audioId; v.AudioOutputDeviceName = audioName; }
                     // A file without LabMode gets 0, whereas a fresh Prefs starts at 3.

@@ -43,6 +43,22 @@ namespace CylaVik.Reader
         private static Action<string> ShowMessage;
         private const string ProfileName = "CylaVik Comment Reader";
 
+        private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+
+        /// <summary>
+        /// Mono keeps named mutexes inside one process, so there a lock on a file in the profile
+        /// folder also holds later launches out; null when another process holds it.
+        /// </summary>
+        private static FileStream HoldAcrossProcesses()
+        {
+            if (!OnMono) return null;
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ProfileName);
+            Directory.CreateDirectory(folder);
+            var file = new FileStream(Path.Combine(folder, "instance.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            try { file.Lock(0, 1); return file; }
+            catch (IOException) { file.Dispose(); return null; }
+        }
+
         [STAThread]
         private static void Main(string[] args)
         {
@@ -59,8 +75,9 @@ namespace CylaVik.Reader
             // The using block holds the mutex until the form closes, which keeps later launches
             // out for the whole run.
             using (var mutex = new System.Threading.Mutex(true, AppMutex, out newInstance))
+            using (var held = newInstance ? HoldAcrossProcesses() : null)
             {
-                if (!newInstance)
+                if (!newInstance || (OnMono && held == null))
                 {
                     // A second copy in speech mode reports itself only through exit code 23, with
                     // no message box.
