@@ -229,9 +229,10 @@ namespace CylaVik.Reader
                         byte[] body = Read(stdout, n);
                         overall.Token.ThrowIfCancellationRequested();
                         // The acknowledgement must carry this request's id; a mismatched 'I' frame
-                        // falls through the chain below to InvalidDataException.
+                        // falls through the chain below to InvalidDataException. It is not audio,
+                        // so it is left out of total.
                         if (type == 'I' && !accepted && Encoding.ASCII.GetString(body) == id)
-                            accepted = true;
+                        { accepted = true; continue; }
                         else if (type == 'X') throw new RequestFailure("音声ラボ: " + Encoding.UTF8.GetString(body));
                         else if (type == 'E')
                         {

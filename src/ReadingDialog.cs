@@ -69,6 +69,9 @@ namespace CylaVik.Reader {
             // exception from commit propagates.
             save.Click += delegate { grid.EndEdit(); RefreshDraft(); if (draft == null) return; try { commit(draft); DialogResult = DialogResult.OK; } catch (System.IO.IOException) { issue = "保存できません。保存先を確認してください。"; } catch (UnauthorizedAccessException) { issue = "設定の保存先に書き込めません。"; } RefreshState(); };
             grid.CellValueChanged += delegate { RefreshDraft(); }; grid.RowsRemoved += delegate { RefreshDraft(); };
+            // Mono commits the first value typed into the new row while that row is still the new
+            // row and only then adds the next one, so the draft is rebuilt again at that point.
+            grid.UserAddedRow += delegate { RefreshDraft(); };
             correct.CheckedChanged += delegate { RefreshDraft(); }; original.TextChanged += delegate { RefreshDraft(); };
             // The first RefreshDraft runs before the timer starts, so save, preview and the status
             // line are correct on open.
