@@ -8,45 +8,6 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace CylaVik.Reader.Tests {
-    /// <summary>
-    /// Runs a ReaderForm the way Entry does, on a UI thread of its own with a message loop, over a
-    /// fresh profile folder.
-    /// </summary>
-    sealed class FormHost : IDisposable {
-        internal readonly string Profile = Path.Combine(Path.GetTempPath(), "reader-test-" + Guid.NewGuid().ToString("N"));
-        internal ReaderForm Form;
-        readonly Thread ui;
-
-        internal FormHost(Action<byte[], int, string, CancellationToken> output = null) {
-            var shown = new ManualResetEventSlim();
-            ui = new Thread(() => {
-                Form = new ReaderForm(Profile, outputToDevice: output);
-                Form.Shown += (s, e) => shown.Set();
-                Application.Run(Form);
-            });
-            ui.SetApartmentState(ApartmentState.STA); ui.Start();
-            Assert.True(shown.Wait(20000), "the window did not open");
-        }
-
-        internal T Run<T>(Func<T> action) => (T)Form.Invoke(action);
-        internal void Run(Action action) => Form.Invoke(action);
-        internal object Field(string name) => typeof(ReaderForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form);
-        internal object Call(string name, params object[] args) =>
-            typeof(ReaderForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic, null, args.Select(a => a.GetType()).ToArray(), null).Invoke(Form, args);
-
-        /// <summary>Waits, pumping nothing on this thread, until the condition holds on the UI thread.</summary>
-        internal void WaitFor(Func<bool> condition, int ms = 20000) {
-            var end = DateTime.UtcNow.AddMilliseconds(ms);
-            while (!Run(condition)) { Assert.True(DateTime.UtcNow < end, "timed out"); Thread.Sleep(50); }
-        }
-
-        public void Dispose() {
-            if (Form != null && !Form.IsDisposed) Run(() => Form.Close());
-            ui.Join(10000);
-            try { Directory.Delete(Profile, true); } catch (IOException) { }
-        }
-    }
-
     public class SpeechTests {
         static byte[] Wave(short[] samples, int rate = 22050) {
             var data = new byte[samples.Length * 2];
@@ -63,24 +24,26 @@ namespace CylaVik.Reader.Tests {
         public void TypedTextIsReadWithTheWindowsEngineAndTheQueueHolds24() {
             var played = new List<byte[]>();
             var release = new ManualResetEventSlim();
-            using (var host = new FormHost((wave, volume, device, token) => {
+            var profile = Path.Combine(Path.GetTempPath(), "reader-speech-" + Guid.NewGuid().ToString("N"));
+            using (var host = new FormHost(profile, (wave, volume, device, token) => {
                 lock (played) played.Add(wave);
                 WaitHandle.WaitAny(new[] { release.WaitHandle, token.WaitHandle });
             })) {
-                var voices = (ComboBox)host.Field("voices");
-                host.WaitFor(() => voices.SelectedItem is Voice);
-                Assert.Equal(0, host.Run(() => ((ComboBox)host.Field("engines")).SelectedIndex));
+                var voices = (ComboBox)host.Get("voices");
+                host.Until(() => voices.SelectedItem is Voice);
+                Assert.Equal(0, host.Run(() => ((ComboBox)host.Get("engines")).SelectedIndex));
                 host.Run(() => { for (int i = 0; i < 26; i++) host.Call("Enqueue", "こんにちは " + i); });
-                host.WaitFor(() => { lock (played) return played.Count == 1; });
+                host.Until(() => { lock (played) return played.Count == 1; });
                 // One comment is being read, 24 wait and the 26th is dropped.
-                Assert.Equal("待機 24  /  上限超過 1", host.Run(() => ((Label)host.Field("count")).Text));
+                Assert.Equal("待機 24  /  上限超過 1", host.Run(() => ((Label)host.Get("count")).Text));
                 Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(played[0], 0, 4));
                 Assert.True(played[0].Length > 8000);
-                host.Run(() => ((Button)host.Field("halt")).PerformClick());
-                host.WaitFor(() => !(bool)host.Field("playing"));
-                Assert.StartsWith("待機 0", host.Run(() => ((Label)host.Field("count")).Text));
+                host.Run(() => ((Button)host.Get("halt")).PerformClick());
+                host.Until(() => !(bool)host.Get("playing"));
+                Assert.StartsWith("待機 0", host.Run(() => ((Label)host.Get("count")).Text));
                 Assert.Single(played);
             }
+            Directory.Delete(profile, true);
         }
 
         [Fact]
