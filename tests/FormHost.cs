@@ -28,6 +28,10 @@ namespace CylaVik.Reader.Tests {
             var shown = new ManualResetEventSlim();
             ui = new Thread(() => {
                 Form = new ReaderForm(profile, outputToDevice: output);
+                // Mono puts its context back whenever a control is made; point the control it posts
+                // through at this thread too.
+                var marshal = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+                if (marshal != null) { var control = new Control(); control.CreateControl(); marshal.SetValue(null, control); }
                 Form.Load += (s, e) => SynchronizationContext.SetSynchronizationContext(new FormContext(Form));
                 Form.Shown += (s, e) => shown.Set();
                 Application.Run(Form);
