@@ -277,9 +277,15 @@ internal sealed partial class ReaderForm : Form
         finally { slot.Connection = null; slot.ActiveLabel = null; slot.ActiveTarget = null; slot.Status = "未接続"; job.Dispose(); if (!closing) RefreshLiveSlots(); }
     }
 
-    private Color Ink => palette.Ink;
+    /// <summary>
+    /// The registration dialog is a white page in every mode, so its ink and buttons take the light
+    /// look with the saved accent.
+    /// </summary>
+    private Palette Page => new Palette(Appearance.Make("light", shownLook.AccentHex), false);
 
-    private static ToneButton PageButton(string text, bool primary) => new ToneButton { Text = text, Primary = primary };
+    private Color Ink => Page.Ink;
+
+    private ToneButton PageButton(string text, bool primary) => new ToneButton { Text = text, Primary = primary, Colors = Page };
 
     /// <summary>
     /// Reads a message aloud as if it were a comment from `name`, through the same filters as
