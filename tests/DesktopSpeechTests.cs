@@ -80,6 +80,7 @@ namespace CylaVik.Reader.Tests {
                     Stream output = p.StandardOutput.BaseStream;
                     var ready = Frame(output);
                     Assert.Equal('R', ready.Item1); Assert.Equal(new byte[] { 1 }, ready.Item3);
+                    // A second start exits with 23 and writes nothing; a message box would hold it open.
                     using (Process second = Start(home)) { Assert.True(second.WaitForExit(10000)); Assert.Equal(23, second.ExitCode); Assert.Equal(-1, second.StandardOutput.Read()); }
 
                     void Send(string line) { var b = Encoding.UTF8.GetBytes(line + "\n"); p.StandardInput.BaseStream.Write(b, 0, b.Length); p.StandardInput.BaseStream.Flush(); }
