@@ -332,8 +332,8 @@ namespace CylaVik.Reader {
             if (showDevices) t.Controls.Add(Command("プラン・端末管理", () => ReaderLiveAccess.ShowAccountOptions(dialog)), 0, 2);
             t.Controls.Add(Command("開発者支援（ブラウザーで開く）", () => {
                 try {
-                    using (Process.Start(new ProcessStartInfo(
-                        "https://tools.example/support?source=comment_reader") { UseShellExecute = true })) { }
+                    using (Process.Start(ReaderLiveAccess.Browser(
+                        "https://tools.example/support?source=comment_reader"))) { }
                 } catch (System.ComponentModel.Win32Exception) {
                     MessageBox.Show(dialog, "ブラウザーで支援ページを開けませんでした。", "開発者支援");
                 }

@@ -380,7 +380,13 @@ namespace CylaVik.Reader
         }
 
         private static void Open(string url)
-        { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        { Process.Start(Browser(url)); }
+
+        /// <summary>
+        /// Mono cannot shell-execute an address, so there the desktop's opener gets it.
+        /// </summary>
+        internal static ProcessStartInfo Browser(string url)
+        { return Type.GetType("Mono.Runtime") != null ? new ProcessStartInfo("xdg-open", url) { UseShellExecute = false } : new ProcessStartInfo(url) { UseShellExecute = true }; }
 
         private sealed class Reply
         {
