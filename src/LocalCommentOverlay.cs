@@ -39,6 +39,7 @@ sealed class LocalCommentOverlay : IDisposable {
  internal readonly string Url;
  readonly string template, token;
  readonly NicoSettings settings;
+ static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
  /// <summary>
  /// Events is set only once a request becomes a stream. Structured marks the token API stream,
  /// which gets named events with JSON objects. The route events stream gets unnamed frames carrying
@@ -57,7 +58,9 @@ sealed class LocalCommentOverlay : IDisposable {
      // Per-launch capability prevents another loopback client from guessing the API by enumerating TCP ports.
      this.token = token;
      settings = appearance ?? new NicoSettings(null);
-     server = new TcpListener(IPAddress.Loopback, port); server.ExclusiveAddressUse = true; server.Start(8);
+     // Under Mono the option turns address reuse off, so the port's own closed connections would
+     // hold it for a minute after a stop; a port another listener holds is refused either way.
+     server = new TcpListener(IPAddress.Loopback, port); if (!OnMono) server.ExclusiveAddressUse = true; server.Start(8);
      // The host string uses the port actually bound, so passing 0 still yields a correct Host
      // check and Url.
      host = "127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port; route = "/" + parsed.ToString("N") + "/";

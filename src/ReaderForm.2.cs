@@ -48,8 +48,8 @@ namespace CylaVik.Reader {
             simpleLog.Columns[2].DefaultCellStyle.WrapMode = DataGridViewTriState.True;
             simpleLog.DefaultCellStyle.Padding = new Padding(4, 3, 4, 3);
             // Mono sizes rows without the vertical padding and then draws no text in cells that
-            // are too low for it, so there the padding keeps one pixel.
-            if (Type.GetType("Mono.Runtime") != null) simpleLog.DefaultCellStyle.Padding = new Padding(4, 1, 4, 1);
+            // are too low for it, so there the cells have no vertical padding.
+            if (Type.GetType("Mono.Runtime") != null) simpleLog.DefaultCellStyle.Padding = new Padding(4, 0, 4, 0);
             simpleLog.ColumnHeadersDefaultCellStyle.Padding = new Padding(4, 3, 0, 3);
             // Column headers stay outside this resizing contract.
             simpleLog.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;

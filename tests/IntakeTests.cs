@@ -39,6 +39,14 @@ namespace CylaVik.Reader.Tests {
                 Feed(reader, Chat("TikTok", "sakura_01", "さくら", "こんにちは"), Chat("TikTok", "taro_22", "たろう", "Rose", "gift"), Chat("TikTok", "troll_99", "あらし", "うるさい"));
                 Assert.Equal(new[] { "たろう|Rose", "さくら|こんにちは" }, reader.Rows((DataGridView)reader.Get("simpleLog")));
                 Assert.Equal(new[] { "さくら、こんにちは" }, reader.Queue());
+                // The row is drawn with its listener, Japanese included.
+                var grid = (DataGridView)reader.Get("simpleLog");
+                Assert.True(reader.Run(() => {
+                    var cell = grid.GetCellDisplayRectangle(1, 1, false);
+                    using (var image = new System.Drawing.Bitmap(grid.Width, grid.Height)) {
+                        grid.DrawToBitmap(image, new System.Drawing.Rectangle(0, 0, grid.Width, grid.Height));
+                        return Enumerable.Range(cell.Left, cell.Width).Any(x => Enumerable.Range(cell.Top, cell.Height).Any(y => image.GetPixel(x, y).GetBrightness() < 0.5f));
+                    } }), "さくら is not drawn");
                 reader.Until(() => File.Exists(Path.Combine(profile, "comment-history.json")));
                 Assert.Equal(new[] { "chat", "gift", "chat" }, CommentHistory.Load(profile).Select(c => c.LiveKind));
             }

@@ -101,6 +101,11 @@ namespace CylaVik.Reader.Tests {
                 }
                 Assert.Null(host.Get("overlay"));
                 Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
+                // It starts again at once on the same port, though the stop left closed connections there.
+                copied = null;
+                host.Run(() => button("オーバーレイURLをコピー").PerformClick());
+                Assert.Equal("http://127.0.0.1:" + port + "/" + id + "/", copied);
+                host.Run(() => button("出力を停止").PerformClick());
             } } finally { Directory.Delete(profile, true); }
         }
 
