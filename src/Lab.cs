@@ -256,17 +256,17 @@ namespace CylaVik.Reader
                 catch (RequestFailure) { token.ThrowIfCancellationRequested(); throw; }
                 catch
                 {
+                    // Any failure, cancellation or deadline leaves the stream position unknown,
+                    // and the loop can see a cancellation before the registration above has
+                    // killed the child, so the child is dropped here without waiting for it to
+                    // exit and the next request starts a new one.
+                    Stop();
                     // Caller cancellation takes precedence and surfaces as
-                    // OperationCanceledException; the child was already killed by the registration
-                    // above.
+                    // OperationCanceledException.
                     token.ThrowIfCancellationRequested();
                     // the 3-minute deadline fired, not the caller's token
                     if (overall.IsCancellationRequested)
                         throw new TimeoutException("音声ラボの生成がタイムアウトしました。");
-                    // protocol loss: drop the child without waiting for it to exit
-                    Stop();
-                    // Other failures leave the stream position unknown, so the child is killed and
-                    // the next request starts a new one.
                     throw;
                 }
             }

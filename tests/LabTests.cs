@@ -63,6 +63,30 @@ namespace CylaVik.Reader.Tests {
             Assert.Empty(Directory.GetFiles(features));
         }
 
+        // The test's own callback, registered after the exchange's, runs first and holds the
+        // cancel, so the exchange sees the cancellation before its kill registration runs.
+        [Fact]
+        public void ReadAfterAStoppedReadGetsAudio() {
+            string runtime = Path.Combine(temp, "runtime"), pack = Pack();
+            Run("sh", Path.Combine(Tools, "install-runtime.sh"), runtime);
+            Voice v = new Library(temp).Inspect(pack);
+            v.Reference = pack;
+            using (var lab = new Lab(runtime, "cpu", Path.Combine(temp, "features")))
+            using (var stop = new CancellationTokenSource())
+            using (var hold = new ManualResetEventSlim()) {
+                var read = lab.Request("いっけんめの、よみあげです。にけんめの、よみあげです。さんけんめの、よみあげです。", v, "xvector", false, b => {
+                    if (!stop.IsCancellationRequested) { ThreadPool.QueueUserWorkItem(_ => stop.Cancel()); SpinWait.SpinUntil(() => stop.IsCancellationRequested); }
+                    stop.Token.ThrowIfCancellationRequested();
+                }, stop.Token);
+                stop.Token.Register(() => hold.Wait());
+                Assert.ThrowsAny<OperationCanceledException>(() => read.GetAwaiter().GetResult());
+                hold.Set();
+                var streamed = new MemoryStream();
+                lab.Request("いっけんめの、よみあげです。", v, "xvector", false, b => streamed.Write(b, 0, b.Length), CancellationToken.None).Wait();
+                Assert.True(streamed.Length > 0);
+            }
+        }
+
         [Theory]
         [InlineData("digest")]
         [InlineData("float")]
