@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -81,6 +82,13 @@ namespace CylaVik.Reader
             }
         }
 
+        private static string Digest(string path)
+        {
+            using (var sha = SHA256.Create())
+            using (var fs = File.OpenRead(path))
+                return BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
+        }
+
         internal Voice Get(string key)
         {
             // Keys are desktop: plus the pack id; the prefix is eight characters, hence
@@ -96,12 +104,12 @@ namespace CylaVik.Reader
             string transcript = Json.Get(m, "transcript") as string;
             string hash = Json.Get(m, "sampleSha256") as string;
             // The JSON id must equal the file name and consent must be boolean true; the WAV must
-            // exist, be a plain file and hold 44 to 3,000,000 bytes.
+            // exist, be a plain file, hold 44 to 3,000,000 bytes and match the declared hash.
             if (!(Json.Get(m, "id") as string == id) || Json.Get(m, "consent")?.Equals(true) != true ||
                 string.IsNullOrWhiteSpace(name) || name.Length > 60 ||
                 string.IsNullOrWhiteSpace(transcript) || transcript.Length > 1000 ||
                 hash == null || !Account.IsMatch(hash) || !wi.Exists || !Plain(wav) ||
-                wi.Length < 44 || wi.Length > 3000000) throw new InvalidDataException();
+                wi.Length < 44 || wi.Length > 3000000 || Digest(wav) != hash) throw new InvalidDataException();
             var p = Json.Map(Json.Get(m, "playback"));
             // Missing values default to pitch 0 and speed 1.0; non-numeric strings throw
             // FormatException.

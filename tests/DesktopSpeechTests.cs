@@ -34,7 +34,7 @@ namespace CylaVik.Reader.Tests {
         private void Pack(string id, string name, string extra = "") {
             File.WriteAllBytes(Path.Combine(voices, id + ".wav"), Wav());
             File.WriteAllText(Path.Combine(voices, id + ".json"), "{\"id\":\"" + id + "\",\"consent\":true,\"name\":\"" + name +
-                "\",\"transcript\":\"こんにちは\",\"sampleSha256\":\"" + new string('b', 64) + "\",\"readingMode\":\"reference\",\"playback\":{\"pitch\":2,\"speed\":1.25}" + extra + "}");
+                "\",\"transcript\":\"こんにちは\",\"sampleSha256\":\"" + BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(Wav())).Replace("-", "").ToLowerInvariant() + "\",\"readingMode\":\"reference\",\"playback\":{\"pitch\":2,\"speed\":1.25}" + extra + "}");
         }
 
         private static string Root() {
@@ -115,6 +115,7 @@ namespace CylaVik.Reader.Tests {
         [InlineData("key")]
         [InlineData("oversize")]
         [InlineData("short")]
+        [InlineData("altered")]
         [InlineData("json")]
         [InlineData("utf8")]
         [InlineData("consent")]
@@ -129,6 +130,7 @@ namespace CylaVik.Reader.Tests {
             if (fault == "linked") { File.Move(wav, Path.Combine(temp, "elsewhere.wav")); Process.Start(new ProcessStartInfo("ln", "-s \"" + Path.Combine(temp, "elsewhere.wav") + "\" \"" + wav + "\"") { UseShellExecute = false }).WaitForExit(); }
             if (fault == "key") key = "desktop:../" + Id;
             if (fault == "short") File.WriteAllBytes(wav, new byte[43]);
+            if (fault == "altered") File.WriteAllBytes(wav, Wav().Select((b, i) => i == 100 ? (byte)(b ^ 1) : b).ToArray());
             if (fault == "json") File.WriteAllText(json, "{\"id\":\"" + Id + "\",");
             if (fault == "utf8") File.WriteAllBytes(json, File.ReadAllBytes(json).Concat(new byte[] { 0xff }).ToArray());
             if (fault == "consent") File.WriteAllText(json, File.ReadAllText(json).Replace("\"consent\":true", "\"consent\":\"true\""));
