@@ -105,10 +105,10 @@ namespace CylaVik.Reader {
     // the file.
     var before=toolSettings.Readings;
     toolSettings.Readings=saved;
-    // On success `known` and `examples` are rebuilt from the saved grid rows, keyed by trimmed ID,
-    // so previews follow any IDs that were edited.
-    try { toolSettings.Save(toolDir); dirty=false; known=new HashSet<string>(saved.Keys); examples.Clear();
-     foreach(DataGridViewRow r in grid.Rows) if(!r.IsNewRow) examples[Convert.ToString(r.Cells[0].Value).Trim()] = r; state.Text="読み方を保存しました。"; }
+    // On success `known` and `examples` are rebuilt from the grid rows alone, keyed by trimmed ID,
+    // so previews follow any IDs that were edited and readings kept from outside stay outside.
+    try { toolSettings.Save(toolDir); dirty=false; examples.Clear();
+     foreach(DataGridViewRow r in grid.Rows) if(!r.IsNewRow) examples[Convert.ToString(r.Cells[0].Value).Trim()] = r; known=new HashSet<string>(examples.Keys); state.Text="読み方を保存しました。"; }
     catch(Exception) { toolSettings.Readings=before; state.Text="読み方を保存できませんでした。"; } };
    layout.Controls.Add(Actions(Command("選択行を削除", () => { if (grid.CurrentRow != null && !grid.CurrentRow.IsNewRow) grid.Rows.Remove(grid.CurrentRow); }), Command("保存", commit)), 0, 2);
    // For each stamp whose token has a reading entry, a row with a blank reading is added if the

@@ -113,9 +113,11 @@ namespace CylaVik.Reader.Tests {
         }
 
         // The 絵文字の読みかた tab of the real form: saved readings listed, a token seen in a comment
-        // added with its preview, a deleted row dropped, and bad grids refused with the file kept.
+        // added with its preview, a deleted row dropped, a reading saved from another page kept over
+        // two saves, and bad grids refused with the file kept.
         [Theory]
         [InlineData("", true)]
+        [InlineData("outside", true)]
         [InlineData("bad token=x", false)]
         [InlineData(":a:=xxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxx", false)]
         [InlineData(":a:=x| :a: =y", false)]
@@ -125,7 +127,8 @@ namespace CylaVik.Reader.Tests {
             using (var form = new ReaderForm(dir, null, new Uri("http://127.0.0.1:9/"), (b, v, t) => { }, dir))
             using (var host = new Form()) {
                 var page = new Panel { Dock = DockStyle.Fill }; host.Controls.Add(page); host.Show();
-                typeof(ReaderForm).GetMethod("MountEmotes", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { page });
+                var mount = typeof(ReaderForm).GetMethod("MountEmotes", BindingFlags.NonPublic | BindingFlags.Instance);
+                mount.Invoke(form, new object[] { page });
                 var grid = All<DataGridView>(page).Single();
                 Assert.Equal(":old:", grid.Rows[0].Cells[0].Value);
                 form.ReceiveComment(new Comment { Source = "YouTube", Name = "n", Text = "hi :new:" });
@@ -133,14 +136,21 @@ namespace CylaVik.Reader.Tests {
                 Assert.Equal(":new:", grid.Rows[1].Cells[2].Value);
                 grid.Rows[1].Cells[1].Value = "にゅー";
                 grid.Rows.RemoveAt(0);
-                var rows = extra == "513" ? Enumerable.Range(0, 512).Select(i => ":e" + i + ":=r") : extra.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+                if (extra == "outside") {
+                    var other = new Panel(); host.Controls.Add(other); mount.Invoke(form, new object[] { other });
+                    All<DataGridView>(other).Single().Rows.Add(":b:", "びー"); All<Button>(other).Single(b => b.Text == "保存").PerformClick();
+                }
+                var rows = extra == "513" ? Enumerable.Range(0, 512).Select(i => ":e" + i + ":=r") : extra == "outside" ? new string[0] : extra.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var r in rows) grid.Rows.Add(r.Split('='));
+                All<Button>(page).Single(b => b.Text == "保存").PerformClick();
                 All<Button>(page).Single(b => b.Text == "保存").PerformClick();
                 string json = File.ReadAllText(Path.Combine(dir, "comment-tools.json"));
                 var state = All<Label>(page).Single(l => l.Text.StartsWith("読み方", StringComparison.Ordinal) || l.Text.StartsWith("絵文字", StringComparison.Ordinal));
                 if (saves) {
                     Assert.Equal("読み方を保存しました。", state.Text);
-                    Assert.Equal(new Dictionary<string, string> { { ":new:", "にゅー" } }, ToolSettings.Load(dir).Readings);
+                    var expected = new Dictionary<string, string> { { ":new:", "にゅー" } };
+                    if (extra == "outside") expected[":b:"] = "びー";
+                    Assert.Equal(expected, ToolSettings.Load(dir).Readings);
                 } else {
                     Assert.Equal("絵文字・IDの形式、重複、読み方（80字まで）を確認してください。", state.Text);
                     Assert.Contains(":old:", json); Assert.DoesNotContain("にゅー", json);
