@@ -250,7 +250,7 @@ namespace CylaVik.Reader {
             // Finds the comment's row by reference. The row is re-measured because image parts can
             // change its height.
             foreach (DataGridViewRow row in simpleLog.Rows) if (row.Tag == c) {
-                List<InlineEmotePart> parts = InlineEmotes.Parts(c, "");
+                List<InlineEmotePart> parts = InlineEmotes.Parts(c, c.IsPin ? "【ピン留め】" : "");
                 row.Cells[2].Tag = parts.Count > 0 ? parts : null;
                 row.Cells[2].Value = c.LogText(toolSettings.Readings);
                 simpleLog.AutoResizeRow(row.Index);

@@ -49,13 +49,14 @@ namespace CylaVik.Reader
             try
             {
                 await Task.Run(() => lab.Request("こんにちは。", v, mode, true, null, c.Token, ""));
-                // The note is skipped while playing so it does not overwrite the playback status.
-                if (!closing && !c.IsCancellationRequested && !playing)
+                // The note is skipped while playing, or once a newer warm-up replaced this one, so it
+                // does not overwrite the playback status or the newer warm-up's note.
+                if (!closing && warming == c && !c.IsCancellationRequested && !playing)
                     Note(lab.LastRoute == "reference" ? "音声ラボ待機中（全文生成）" : "音声ラボ待機中（ストリーミング）");
             }
             catch (Exception x)
             {
-                if (!closing && !c.IsCancellationRequested && !playing)
+                if (!closing && warming == c && !c.IsCancellationRequested && !playing)
                     Note("音声ラボを準備できません。声と読み上げ環境を確認してください。", true, x.Message);
             }
             finally

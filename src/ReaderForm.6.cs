@@ -175,6 +175,10 @@ internal sealed partial class ReaderForm : Form
             if (dialog != null && !dialog.IsDisposed) dialog.Close();
             ReadComment("me", "端末登録を開けませんでした。 " + ex.Message);
         }
+        finally
+        {
+            if (dialog != null) dialog.Dispose();
+        }
     }
 
     /// <summary>
