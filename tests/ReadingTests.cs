@@ -71,7 +71,7 @@ namespace CylaVik.Reader.Tests {
             }
         }
 
-        // The dialog as Program.cs opens it: grid edits typed into the new row, live sample, a bad
+        // The dialog as ReaderForm.Layout.cs opens it: grid edits typed into the new row, live sample, a bad
         // entry blocking save and preview, preview with the unsaved draft, save through commit.
         [Fact]
         public void DialogEditsPreviewsAndSavesTheDraft() {
