@@ -67,7 +67,7 @@ namespace CylaVik.Reader
         /// starting another item. Connections, tools, updates and loading are cancelled before
         /// audio is stopped and the engines are disposed.
         /// </summary>
-        protected override void OnFormClosing(FormClosingEventArgs e) { closing = true; foreach (LiveSlot slot in slots) if (slot.Connection != null) slot.Connection.Cancel(); StopTools(); StopUpdates(); if (loading != null) loading.Cancel(); StopAudio(); idle.Dispose(); lab.Dispose(); vv.Dispose(); base.OnFormClosing(e); }
+        protected override void OnFormClosing(FormClosingEventArgs e) { closing = true; foreach (LiveSlot slot in slots) if (slot.Connection != null) slot.Connection.Cancel(); StopTools(); StopUpdates(); if (loading != null) loading.Cancel(); StopAudio(); idle.Dispose(); lab.Dispose(); voicevox.Dispose(); base.OnFormClosing(e); }
         /// <summary>
         /// A width of zero or less means a percentage of its negated value; a positive width means
         /// pixels. `Table(-100, 65)` gives a 100% column and then a 65-pixel column.

@@ -84,7 +84,7 @@ namespace CylaVik.Reader
                                 else if (engine == 1)
                                     wave = await lab.Generate(part, v, c.Token);
                                 else
-                                    wave = await vv.Generate(part, v, c.Token);
+                                    wave = await voicevox.Generate(part, v, c.Token);
                                 c.Token.ThrowIfCancellationRequested();
                                 if (closing) break;
                                 Note("読み上げ中", false, null);

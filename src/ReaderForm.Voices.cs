@@ -1,7 +1,7 @@
 /*
  * Fills the form's voice list for the selected engine, imports and removes voice-lab packs, and
  * warms up the lab with a short request. Engine index 0 lists system voices, 1 lists imported lab
- * packs, and 2 asks vv under a timeout. The token sources loading and warming mark which load and
+ * packs, and 2 asks voicevox under a timeout. The token sources loading and warming mark which load and
  * which warm-up are current. After every await, a method touches controls only if its own source
  * is still current and the form is not closing, so a superseded call leaves the UI alone. Warm
  * needs the runtime that a lab-engine load looks up.
@@ -77,7 +77,7 @@ namespace CylaVik.Reader
             if (loading != null)
                 loading.Cancel();
             CancellationTokenSource c = loading = new CancellationTokenSource();
-            // The token reaches only vv.Voices, so the 6-second limit applies to engine 2 alone.
+            // The token reaches only voicevox.Voices, so the 6-second limit applies to engine 2 alone.
             c.CancelAfter(6000);
             int engine = engines.SelectedIndex;
             string wanted = choose ?? prefs.Selected[engine];
@@ -92,7 +92,7 @@ namespace CylaVik.Reader
                     ? await Task.Run(() => LocalVoices())
                     : engine == 1
                         ? await Task.Run(() => library.List())
-                        : await vv.Voices(c.Token);
+                        : await voicevox.Voices(c.Token);
                 if (loading == c && !closing)
                 {
                     foreach (Voice v in found)

@@ -54,7 +54,7 @@ namespace CylaVik.Reader {
         readonly string settings;
         readonly Prefs prefs;
         readonly Library library;
-        readonly Voicevox vv;
+        readonly Voicevox voicevox;
         readonly Lab lab;
         readonly BrowserListener listenBrowser;
         readonly YouTubeListener listenYouTube;
@@ -168,7 +168,7 @@ namespace CylaVik.Reader {
             runtime = runtimeOverride ?? Lab.FindRuntime();
             lab = new Lab(runtime, "auto", Path.Combine(profile, "voice-features"));
             // Without a given address, the Voicevox client talks to a local engine on port 50021.
-            vv = new Voicevox(vox ?? new Uri("http://127.0.0.1:50021/"));
+            voicevox = new Voicevox(vox ?? new Uri("http://127.0.0.1:50021/"));
 
             Text = "CYLAVIK コメントリーダー v" + typeof(ReaderForm).Assembly.GetName().Version.ToString(3);
             Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);

@@ -46,7 +46,7 @@ namespace CylaVik.Reader.Tests {
                     var voices = (ComboBox)host.Get("voices");
                     host.Run(() => {
                         // The engine address is the constructor's vox, which FormHost leaves at its default.
-                        ((Voicevox)host.Get("vv")).Dispose(); host.Set("vv", new Voicevox(address));
+                        ((Voicevox)host.Get("voicevox")).Dispose(); host.Set("voicevox", new Voicevox(address));
                         ((ComboBox)host.Get("engines")).SelectedIndex = 2;
                     });
                     host.Until(() => voices.SelectedItem is Voice && ((Voice)voices.SelectedItem).Name.Contains(" / "));
