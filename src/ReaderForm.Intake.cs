@@ -196,10 +196,10 @@ namespace CylaVik.Reader {
         /// </summary>
         void StopUpdates() { updateTimer.Dispose(); if (updateLife != null) { updateLife.Cancel(); updateLife.Dispose(); updateClient.Dispose(); } }
         /// <summary>
-        /// Subscribers to commentSeen are stored on hq, which ReceiveComment invokes for every
-        /// received comment.
+        /// Subscribers to commentSeen are stored on commentSeenHandlers, which ReceiveComment invokes
+        /// for every received comment.
         /// </summary>
-        event Action<Comment> commentSeen { add { hq += value; } remove { hq -= value; } }
+        event Action<Comment> commentSeen { add { commentSeenHandlers += value; } remove { commentSeenHandlers -= value; } }
         internal IEnumerable<Comment> HistoryNewestFirst { get { return suikaLog.NewestFirst; } }
         void RestoreOverlay() {
             // Each saved comment is replayed through RecordSuikaLog. Only the listed load and
@@ -234,13 +234,13 @@ namespace CylaVik.Reader {
         /// during shutdown.
         /// </summary>
         void StopTools() { flush.Stop(); flush.Dispose(); SavePendingTools(); StopSuikaLog(); if (overlay != null) overlay.Dispose(); }
-        event Action<Comment> emotesDiscovered { add { hr += value; } remove { hr -= value; } }
+        event Action<Comment> emotesDiscovered { add { emotesDiscoveredHandlers += value; } remove { emotesDiscoveredHandlers -= value; } }
         void RememberEmotes(Comment c) {
             // Each unseen emote token gets an empty reading, up to 512 entries, and the settings
             // are marked for saving.
             foreach (var stamp in c.Stamps) if (toolSettings.Readings.Count < 512 && !toolSettings.Readings.ContainsKey(stamp.Token)) {
                 toolSettings.Readings[stamp.Token] = ""; dirty = true; }
-            if (c.Stamps.Length > 0) hr?.Invoke(c);
+            if (c.Stamps.Length > 0) emotesDiscoveredHandlers?.Invoke(c);
         }
         void RefreshEmoteImages(Comment c) {
             // Comments that have left the history are ignored, as are all comments once closing
@@ -276,7 +276,7 @@ namespace CylaVik.Reader {
                 if (c.IsPin) overlay.PublishPinned(c, text);
                 else overlay.Publish(c, c.IsGift ? "【ギフト】" + suikaLog.DisplayName(c) + "：" + text : text);
             }
-            hq?.Invoke(c);
+            commentSeenHandlers?.Invoke(c);
             // Speech also needs the enable checkbox and Ready(); gifts are never spoken.
             if (!c.IsGift && enabled.Checked && Ready()) SpeakComment(c, slot);
         }

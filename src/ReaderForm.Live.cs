@@ -97,7 +97,7 @@ namespace CylaVik.Reader {
       connect.Enabled=active==null||!active.IsCancellationRequested;
       tips.SetToolTip(connect,active==null?"登録済みのすべての配信枠に接続します":"選択中の配信枠を切断します");
       SetConnection(SlotStatus(selectedSlot,SelectedPlatform(selectedSlot)));
-      if(hs!=null)hs();
+      if(liveSlotsChangedHandlers!=null)liveSlotsChangedHandlers();
     }
     internal void MarkBrowserPreview(){
       Text+="（開発版）";update.Text="開発版（手動更新）";update.Enabled=false;

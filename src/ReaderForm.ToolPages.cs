@@ -246,7 +246,7 @@ namespace CylaVik.Reader {
    catch(Exception) { if (first) { prefs.BrowserRooms=before; prefs.BrowserPlatformId=old; prefs.TikTokBrowserUser=oldTikTok; toolSettings.Video=oldVideo; }
     else { slot.Target.Rooms=before; slot.Target.PlatformId=old; } if (livePersisted) try { toolSettings.Save(toolDir); } catch(Exception) { dirty=true; Note("配信URLの設定を戻せませんでした。", true); } return false; }
   }
-  event Action liveSlotsChanged { add { hs += value; } remove { hs -= value; } }
+  event Action liveSlotsChanged { add { liveSlotsChangedHandlers += value; } remove { liveSlotsChangedHandlers -= value; } }
   /// <summary>
   /// Five equal tab columns plus an 87-pixel remove button. Saved slots are skipped when null, when
   /// the id is invalid or when the id is a case-insensitive duplicate, up to five slots in total.

@@ -119,9 +119,9 @@ namespace CylaVik.Reader {
         /// Clipboard.SetText.
         /// </summary>
         internal Action<string> CopyOverlayUrlToClipboard = Clipboard.SetText;
-        Action<Comment> hq;
+        Action<Comment> commentSeenHandlers;
         bool dirty, historyDirty;
-        Action<Comment> hr;
+        Action<Comment> emotesDiscoveredHandlers;
 
         // ----- 複数入力（最大5）。選んだパネルが接続・話者・表示の対象 -----
         readonly ToneButton browserConnect = new ToneButton();
@@ -129,7 +129,7 @@ namespace CylaVik.Reader {
         LiveSlot selectedSlot;
         readonly ToneButton[] slotTabs = new ToneButton[MaxLiveSlots];
         readonly ToneButton removeSlot = new ToneButton();
-        Action hs;
+        Action liveSlotsChangedHandlers;
         readonly List<LogView> logViews = new List<LogView>();
         readonly Timer logRefresh = new Timer { Interval = 100 };
         SuikaLogState suikaLog;
