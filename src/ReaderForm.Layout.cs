@@ -162,7 +162,7 @@ namespace CylaVik.Reader
             TableLayoutPanel adjust = Table(105, -50, 90, -50, 115);
             adjust.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
             settingsArea.Controls.Add(adjust, 0, 4);
-            pitchControl.AccessibleName = "ピッチ（半音）"; pitchControl.Minimum = -12; pitchControl.Maximum = 12; pitchControl.Value = prefs.PitchSemitones;
+            pitchControl.AccessibleName = "ピッチ（半音）"; pitchControl.Minimum = Prefs.MinPitch; pitchControl.Maximum = Prefs.MaxPitch; pitchControl.Value = prefs.PitchSemitones;
             // The speed is stored as a percentage and shown as a multiplier: a `SpeedPercent` of
             // 125 shows as 1.25. The range is 0.5 to 2 in steps of 0.05.
             speedControl.AccessibleName = "読み上げ速度（倍）"; speedControl.DecimalPlaces = 2; speedControl.Increment = .05M; speedControl.Minimum = .5M; speedControl.Maximum = 2; speedControl.Value = prefs.SpeedPercent / 100M;

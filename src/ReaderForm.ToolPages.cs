@@ -211,7 +211,7 @@ namespace CylaVik.Reader {
     current = (LivePlatform)services.SelectedItem;
     label.Text = address.AccessibleName = current.InputLabel;
     string draft; address.Text = drafts.TryGetValue(current.Id, out draft) ? draft : SavedRoom(slot, current);
-    string scope = slots.Count < 5 ? "「追加」で新しい枠を作成します。" : "配信枠は5つまでです。";
+    string scope = slots.Count < MaxLiveSlots ? "「追加」で新しい枠を作成します。" : "配信枠は5つまでです。";
     help.Text = current == LivePlatform.YouTube ? ReaderLiveAccess.YouTubeNotice + " 配信URLは保存できます。" : scope + (slot.Connection==null ? "「保存」で今の枠を更新します。" : "「保存」の変更は次回の接続から使います。"); };
    // Setting `SelectedItem` raises `SelectedIndexChanged`, which sets `current` before `commit`
    // can use it.
@@ -227,7 +227,7 @@ namespace CylaVik.Reader {
    var remove=Command("削除", () => { if (RemoveLiveSlot(slot)) dialog.Close(); else help.Text = "配信枠を削除できませんでした。"; });
    // Re-runs on `liveSlotsChanged` while the dialog is open, so the buttons track the slot count
    // and connection state.
-   Action sync = () => { add.Enabled = slots.Count < 5; remove.Enabled = CanRemoveLiveSlot(slot); };
+   Action sync = () => { add.Enabled = slots.Count < MaxLiveSlots; remove.Enabled = CanRemoveLiveSlot(slot); };
    sync(); dialog.AcceptButton=save; dialog.CancelButton=cancel;
    layout.Controls.Add(Actions(add, save, cancel, remove), 0, 5);
    dialog.Shown += (sender, e) => address.Focus(); liveSlotsChanged += sync;
@@ -254,11 +254,11 @@ namespace CylaVik.Reader {
   TableLayoutPanel BuildLiveSlots() { var layout=Table(-20,-20,-20,-20,-20,87); layout.RowStyles.Add(new RowStyle(SizeType.Percent,100));
    // `index` is copied each iteration so every handler keeps its own slot number. Clicking an
    // empty tab does nothing.
-   for (int i=0;i<5;i++) { int index=i; ToneButton b=slotTabs[i]=new ToneButton(); StyleButton(b,""); b.AccessibleName="配信枠"+(i+1); b.SizeChanged+=delegate{UpdateSlotCaption(index);}; b.Click+=delegate{ if (index<slots.Count) { selectedSlot=slots[index]; RefreshLiveSlots(); } }; layout.Controls.Add(b,i,0); }
+   for (int i=0;i<MaxLiveSlots;i++) { int index=i; ToneButton b=slotTabs[i]=new ToneButton(); StyleButton(b,""); b.AccessibleName="配信枠"+(i+1); b.SizeChanged+=delegate{UpdateSlotCaption(index);}; b.Click+=delegate{ if (index<slots.Count) { selectedSlot=slots[index]; RefreshLiveSlots(); } }; layout.Controls.Add(b,i,0); }
    StyleButton(removeSlot,"枠を削除"); removeSlot.AccessibleName="枠を削除"; removeSlot.Click+=delegate{RemoveLiveSlot(selectedSlot);}; layout.Controls.Add(removeSlot,5,0);
    selectedSlot=new LiveSlot(null); slots.Add(selectedSlot);
    var identities=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-   foreach(var target in prefs.ExtraLiveSlots??new List<LiveTargetSettings>()) if(slots.Count<5 && target!=null && LiveTargetSettings.ValidId(target.Id)&&identities.Add(target.Id))slots.Add(new LiveSlot(target));
+   foreach(var target in prefs.ExtraLiveSlots??new List<LiveTargetSettings>()) if(slots.Count<MaxLiveSlots && target!=null && LiveTargetSettings.ValidId(target.Id)&&identities.Add(target.Id))slots.Add(new LiveSlot(target));
    return layout; }
   /// <summary>
   /// Swaps in the new list and puts the old one back if saving fails.
@@ -268,7 +268,7 @@ namespace CylaVik.Reader {
   /// The saved list is every slot except the default one, plus the new target. The in-memory slots
   /// change only after the save succeeds.
   /// </summary>
-  bool AddLiveSlot(LivePlatform platform,string room) { if(slots.Count>=5) return false;
+  bool AddLiveSlot(LivePlatform platform,string room) { if(slots.Count>=MaxLiveSlots) return false;
    var setting=new LiveTargetSettings{PlatformId=platform.Id,Rooms=new Dictionary<string,string>{{platform.Id,room}}};
    var targets=slots.Skip(1).Select(s=>s.Target).ToList(); targets.Add(setting);
    if(!SaveSlotList(targets)) return false;
