@@ -175,10 +175,10 @@ namespace CylaVik.Reader {
       window.FormClosed+=(sender,args)=>{logViews.Remove(view);};
       window.Shown+=(sender,args)=>ShowLogPage(view);
       // Position and size are saved on close only if the page has already sent a request.
-      window.FormClosing+=(sender,args)=>{if(view.Post==null||window.IsDisposed)return;var values=new Dictionary<string,object>{{"x",window.Location.X},{"y",window.Location.Y},{"width",window.Width},{"height",window.Height}};SuikaLogState state=suikaLog;state.Handle(new Dictionary<string,object>{{"action","settings"},{"scope",suikaLog.Scope},{"values",values}},role,SpeakComment);suikaLog=state;};
+      window.FormClosing+=(sender,args)=>{if(view.Post==null||window.IsDisposed)return;var values=new Dictionary<string,object>{{"x",window.Location.X},{"y",window.Location.Y},{"width",window.Width},{"height",window.Height}};suikaLog.Handle(new Dictionary<string,object>{{"action","settings"},{"scope",suikaLog.Scope},{"values",values}},role,SpeakComment);};
       window.Show(this);
     }
-    void SetLogOptions(string role,Dictionary<string,object>values){SuikaLogState state=suikaLog;state.Handle(new Dictionary<string,object>{{"action","settings"},{"scope",suikaLog.Scope},{"values",values}},role,SpeakComment);}
+    void SetLogOptions(string role,Dictionary<string,object>values){suikaLog.Handle(new Dictionary<string,object>{{"action","settings"},{"scope",suikaLog.Scope},{"values",values}},role,SpeakComment);}
     /// <summary>
     /// Opacity is stored as a percentage: 80 becomes 0.8. A locked window lets the mouse pass
     /// through.
@@ -188,7 +188,7 @@ namespace CylaVik.Reader {
     /// Sends the full state rather than changes and resets each view's Latest, so the next timer
     /// tick starts from this state.
     /// </summary>
-    void PushLogState(){foreach(var view in logViews.ToArray()){if(view.Post==null||view.Window.IsDisposed)continue;SuikaLogState state=suikaLog;var payload=state.Handle(new Dictionary<string,object>{{"action","state"}},view.Role,SpeakComment);view.Post(Json.Codec().Serialize(new{state=payload}));view.Latest=suikaLog.Latest;}}
+    void PushLogState(){foreach(var view in logViews.ToArray()){if(view.Post==null||view.Window.IsDisposed)continue;var payload=suikaLog.Handle(new Dictionary<string,object>{{"action","state"}},view.Role,SpeakComment);view.Post(Json.Codec().Serialize(new{state=payload}));view.Latest=suikaLog.Latest;}}
     /// <summary>
     /// Requests look like {id, command}. A missing id gives 0 and is rejected together with a
     /// missing command. Every reply carries the id, and errors carry the message. Close, minimize
@@ -198,7 +198,7 @@ namespace CylaVik.Reader {
     /// options to every window and then push full state. Settings also opens or closes the gift
     /// window to match Separate.
     /// </summary>
-    void LogRequest(LogView view,string input,Action<string>reply){int id=0;try{var request=Json.Map(Json.Codec().DeserializeObject(input));id=Convert.ToInt32(Json.Get(request,"id"));var command=Json.Map(Json.Get(request,"command"));string action=Json.First(Json.Get(command,"action"));if(id<=0||command==null)throw new InvalidDataException("コメントログの要求を読み取れません。");view.Post=reply;object result;if(action=="drag"||action=="close"||action=="minimize"){result=new{ok=true};view.Window.BeginInvoke(new Action(()=>{if(view.Window.IsDisposed)return;if(action=="close")view.Window.Close();else if(action=="minimize")view.Window.WindowState=FormWindowState.Minimized;else{ReleaseCapture();SendMessage(view.Window.Handle,0xA1,new IntPtr(2),IntPtr.Zero);}}));}else{SuikaLogState state=suikaLog;result=state.Handle(command,view.Role,c=>{if(Ready()){SpeakComment(c);return;}throw new InvalidOperationException("先に音声モデルを選択してください。");});if(action=="state")view.Latest=suikaLog.Latest;if(action=="settings"||action=="listener"||action=="mute-add"){foreach(var item in logViews.ToArray())ApplyLogOptions(item);if(action=="settings"){if(suikaLog.Separate&&!logViews.Any(v=>v.Role=="gift"))OpenSuikaLogWindow("gift",false);else if(!suikaLog.Separate)foreach(var gift in logViews.Where(v=>v.Role=="gift").ToArray())gift.Window.Close();}else{RefreshSimpleLog();}PushLogState();}}reply(Json.Codec().Serialize(new{id=id,result=result}));}catch(Exception ex){reply(Json.Codec().Serialize(new{id=id,error=ex.Message}));}}
+    void LogRequest(LogView view,string input,Action<string>reply){int id=0;try{var request=Json.Map(Json.Codec().DeserializeObject(input));id=Convert.ToInt32(Json.Get(request,"id"));var command=Json.Map(Json.Get(request,"command"));string action=Json.First(Json.Get(command,"action"));if(id<=0||command==null)throw new InvalidDataException("コメントログの要求を読み取れません。");view.Post=reply;object result;if(action=="drag"||action=="close"||action=="minimize"){result=new{ok=true};view.Window.BeginInvoke(new Action(()=>{if(view.Window.IsDisposed)return;if(action=="close")view.Window.Close();else if(action=="minimize")view.Window.WindowState=FormWindowState.Minimized;else{ReleaseCapture();SendMessage(view.Window.Handle,0xA1,new IntPtr(2),IntPtr.Zero);}}));}else{result=suikaLog.Handle(command,view.Role,c=>{if(Ready()){SpeakComment(c);return;}throw new InvalidOperationException("先に音声モデルを選択してください。");});if(action=="state")view.Latest=suikaLog.Latest;if(action=="settings"||action=="listener"||action=="mute-add"){foreach(var item in logViews.ToArray())ApplyLogOptions(item);if(action=="settings"){if(suikaLog.Separate&&!logViews.Any(v=>v.Role=="gift"))OpenSuikaLogWindow("gift",false);else if(!suikaLog.Separate)foreach(var gift in logViews.Where(v=>v.Role=="gift").ToArray())gift.Window.Close();}else{RefreshSimpleLog();}PushLogState();}}reply(Json.Codec().Serialize(new{id=id,result=result}));}catch(Exception ex){reply(Json.Codec().Serialize(new{id=id,error=ex.Message}));}}
     /// <summary>
     /// Post stays null until the page sends its first request. Latest is the suikaLog.Latest value
     /// last sent to the page.

@@ -63,7 +63,7 @@ namespace CylaVik.Reader
                                 if (engine == 1 && labMode.SelectedIndex > 0)
                                 {
                                     var mode = Mode();
-                                    wave = await Task.Run<byte[]>(async () =>
+                                    wave = await Task.Run(async () =>
                                     {
                                         using (var ring = new WaveRing(vol, RingDrained, 24000, 1, outDeviceId))
                                         {

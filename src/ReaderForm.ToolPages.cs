@@ -61,7 +61,7 @@ namespace CylaVik.Reader {
    layout.Controls.Add(Actions(read, Command("閉じる", () => f.Close())), 0, 3);
    // Matches rows by reference and updates only the first row holding the comment. The row is
    // resized because the new images can change its height.
-   Action<Comment> refreshThumbnail = c => { foreach (DataGridViewRow r in grid.Rows) if (r.Tag == (object)c) {
+   Action<Comment> refreshThumbnail = c => { foreach (DataGridViewRow r in grid.Rows) if (r.Tag == c) {
     var parts = InlineEmotes.Parts(c, c.IsPin ? "【ピン留め】" : "");
     r.Cells[3].Tag = parts.Count > 0 ? parts : null;
     r.Cells[3].Value = c.LogText(toolSettings.Readings);

@@ -331,7 +331,7 @@ namespace CylaVik.Reader {
             forget.Enabled = lab && hasVoice;
             labMode.Visible = labCaption.Visible = lab;
             labMode.Enabled = hasVoice;
-            tips.SetToolTip(forget, lab && hasVoice != false ? "選択した声パックをリーダーから削除" : "音声方式を「音声ラボ」にして、削除する声パックを選択してください。");
+            tips.SetToolTip(forget, lab && hasVoice ? "選択した声パックをリーダーから削除" : "音声方式を「音声ラボ」にして、削除する声パックを選択してください。");
             // Stop stays enabled while anything is playing, warming or queued, or while a lab
             // voice is in a non-zero mode.
             halt.Enabled = playing || warming != null || pending.Count > 0 || (lab && labMode.SelectedIndex > 0 && hasVoice);
