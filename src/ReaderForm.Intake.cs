@@ -74,14 +74,14 @@ namespace CylaVik.Reader {
         /// </summary>
         void UpdateSimpleLogPlaceholder() {
             bool empty = simpleLog.Rows.Count == 0;
-            RowStyle table = simpleViewport.RowStyles[0];
+            RowStyle gridRow = simpleViewport.RowStyles[0];
             // Returns early when the layout already matches, because an Absolute first row means
             // the empty layout is already in place.
-            if (empty == (table.SizeType == SizeType.Absolute)) return;
+            if (empty == (gridRow.SizeType == SizeType.Absolute)) return;
             simpleViewport.SuspendLayout();
             emptyLog.Visible = empty;
-            table.SizeType = empty ? SizeType.Absolute : SizeType.Percent;
-            table.Height = empty ? simpleLog.ColumnHeadersHeight + 1 : 100;
+            gridRow.SizeType = empty ? SizeType.Absolute : SizeType.Percent;
+            gridRow.Height = empty ? simpleLog.ColumnHeadersHeight + 1 : 100;
             RowStyle label = simpleViewport.RowStyles[1];
             label.SizeType = empty ? SizeType.Percent : SizeType.Absolute;
             label.Height = empty ? 100 : 0;

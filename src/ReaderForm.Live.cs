@@ -72,11 +72,11 @@ namespace CylaVik.Reader {
       var tab=slotTabs[index];var slot=slots[index];var platform=SelectedPlatform(slot);
       string room=SavedRoom(slot,platform);
       string active=slot.ActiveLabel??(string.IsNullOrEmpty(room)?"未設定":platform.Name);
-      var suffix=(index+1)+" ";
+      var prefix=(index+1)+" ";
       var service=active=="ニコニコ生放送"?"ニコ生":active;
-      if(active=="ツイキャス"&&TextRenderer.MeasureText(suffix+service,tab.Font,Size
+      if(active=="ツイキャス"&&TextRenderer.MeasureText(prefix+service,tab.Font,Size
         .Empty,TextFormatFlags.NoPadding).Width>tab.ClientSize.Width-4)service="キャス";
-      tab.Text=suffix+service;tab.ShowStatusDot=slot.Connection!=null;
+      tab.Text=prefix+service;tab.ShowStatusDot=slot.Connection!=null;
       tab.AccessibleDescription=active+" "+(slot.ActiveTarget??room)+"　"+SlotStatus(slot,platform);
       tips.SetToolTip(tab,tab.AccessibleDescription);
     }

@@ -211,8 +211,8 @@ namespace CylaVik.Reader {
     current = (LivePlatform)services.SelectedItem;
     label.Text = address.AccessibleName = current.InputLabel;
     string draft; address.Text = drafts.TryGetValue(current.Id, out draft) ? draft : SavedRoom(slot, current);
-    string scope = slots.Count < MaxLiveSlots ? "「追加」で新しい枠を作成します。" : "配信枠は5つまでです。";
-    help.Text = current == LivePlatform.YouTube ? ReaderLiveAccess.YouTubeNotice + " 配信URLは保存できます。" : scope + (slot.Connection==null ? "「保存」で今の枠を更新します。" : "「保存」の変更は次回の接続から使います。"); };
+    string addHint = slots.Count < MaxLiveSlots ? "「追加」で新しい枠を作成します。" : "配信枠は5つまでです。";
+    help.Text = current == LivePlatform.YouTube ? ReaderLiveAccess.YouTubeNotice + " 配信URLは保存できます。" : addHint + (slot.Connection==null ? "「保存」で今の枠を更新します。" : "「保存」の変更は次回の接続から使います。"); };
    // Setting `SelectedItem` raises `SelectedIndexChanged`, which sets `current` before `commit`
    // can use it.
    services.SelectedItem = SelectedPlatform(slot);
@@ -222,7 +222,7 @@ namespace CylaVik.Reader {
     if (addNew) { if (!AddLiveSlot(current, room)) { help.Text = "配信枠を追加できませんでした。"; return; } }
     else { if (!SaveLiveTarget(slot, current, room)) { help.Text = "接続先を保存できませんでした。設定フォルダーを確認してください。"; return; } RefreshLiveSlots(); Note(current == LivePlatform.YouTube ? "配信URLを保存しました。" + ReaderLiveAccess.YouTubeNotice : slot.Connection == null ? "接続先を保存しました。左の「接続」を押してください。" : "次回の接続先を保存しました。", false); }
     dialog.Close(); };
-   var @add=Command("追加", () => commit(true));
+   var add=Command("追加", () => commit(true));
    var save=Command("保存", () => commit(false)); var cancel=Command("キャンセル", () => dialog.Close());
    var remove=Command("削除", () => { if (RemoveLiveSlot(slot)) dialog.Close(); else help.Text = "配信枠を削除できませんでした。"; });
    // Re-runs on `liveSlotsChanged` while the dialog is open, so the buttons track the slot count
