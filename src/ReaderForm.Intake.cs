@@ -158,7 +158,7 @@ namespace CylaVik.Reader {
                     var previous = prefs.Design; prefs.Design = look;
                     try { prefs.Save(settings); } catch { prefs.Design = previous; throw; }
                 })) { designer = d; d.ShowDialog(owner); }
-            } finally { designer = null; if (!closing) { ApplyLook(prefs.Design); design.Focus(); } }
+            } finally { designer = null; if (!closing) { ApplyLook(prefs.Design); settingsButton.Focus(); } }
         }
         protected override void OnShown(EventArgs e) {
             ApplyLook(prefs.Design);

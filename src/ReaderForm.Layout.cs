@@ -105,13 +105,13 @@ namespace CylaVik.Reader
             status.Font = new System.Drawing.Font(Font.FontFamily, 9F); status.TextAlign = System.Drawing.ContentAlignment.MiddleRight; statusLine.Controls.Add(status, 1, 0);
             // The settings button shows an icon-font glyph. Its accessible name and tooltip give
             // it a text label.
-            StyleButton(connect, "接続"); connect.Primary = true; StyleButton(design, "\uE713"); design.Font = new System.Drawing.Font("Segoe MDL2 Assets", 13F); design.AccessibleName = "設定"; tips.SetToolTip(design, "設定");
+            StyleButton(connect, "接続"); connect.Primary = true; StyleButton(settingsButton, "\uE713"); settingsButton.Font = new System.Drawing.Font("Segoe MDL2 Assets", 13F); settingsButton.AccessibleName = "設定"; tips.SetToolTip(settingsButton, "設定");
             StyleButton(update, UpdateIdle); tips.SetToolTip(update, UpdateHint);
             ToneButton studio = new ToneButton(); StyleButton(studio, "録音ラボ"); studio.Click += delegate { OpenStudio(studio); };
             StyleButton(browserConnect, "配信接続"); browserConnect.Click += delegate { OpenBrowserSettings(selectedSlot); }; tips.SetToolTip(browserConnect, "配信サービスと接続先を選んで、枠の追加・編集ができます");
-            foreach (ToneButton button in new ToneButton[] { connect, browserConnect, update, studio, design }) button.Margin = new Padding(5, 8, 0, 6);
-            header.Controls.Add(connect, 1, 0); header.Controls.Add(browserConnect, 2, 0); header.Controls.Add(update, 3, 0); header.Controls.Add(studio, 4, 0); header.Controls.Add(design, 5, 0);
-            design.Click += delegate { OpenSettings(); };
+            foreach (ToneButton button in new ToneButton[] { connect, browserConnect, update, studio, settingsButton }) button.Margin = new Padding(5, 8, 0, 6);
+            header.Controls.Add(connect, 1, 0); header.Controls.Add(browserConnect, 2, 0); header.Controls.Add(update, 3, 0); header.Controls.Add(studio, 4, 0); header.Controls.Add(settingsButton, 5, 0);
+            settingsButton.Click += delegate { OpenSettings(); };
 
             Sheet setupCard = Card(); root.Controls.Add(setupCard, 0, 2);
             TableLayoutPanel settingsArea = Table(-100); setupCard.Controls.Add(settingsArea);

@@ -88,7 +88,7 @@ namespace CylaVik.Reader {
         /// </summary>
         string runtime; readonly string runtimeOverride;
 
-        readonly ToneButton design = new ToneButton();
+        readonly ToneButton settingsButton = new ToneButton();
         readonly ToneCombo sampleComments = new ToneCombo();
         readonly TextBox sampleDraft = new TextBox();
         readonly ToneButton playSample = new ToneButton(), playDraft = new ToneButton();
