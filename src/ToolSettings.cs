@@ -165,18 +165,18 @@ internal sealed class YouTubeChat {
                         // it empty. A 503 whose error matches none of the cases falls through to
                         // the retry below.
                         if((code==404 || code==503)) {
-                            string saved="";
+                            string reason="";
                             if(response.Content!=null) {
-                                try { saved=Value(Decode(await response.Content.ReadAsStringAsync()),"error"); }
+                                try { reason=Value(Decode(await response.Content.ReadAsStringAsync()),"error"); }
                                 catch(InvalidDataException) {}
                             }
                             if(code==404) {
-                                if(saved=="not_found" || saved=="not_live" || saved=="ended") throw new ReaderAccessError("公開ライブ配信とチャットが利用可能か確認してください。");
+                                if(reason=="not_found" || reason=="not_live" || reason=="ended") throw new ReaderAccessError("公開ライブ配信とチャットが利用可能か確認してください。");
                                 throw new ReaderAccessError("この接続先ではH3LIVEのYouTube中継を利用できません。");
                             }
-                            if(saved=="unconfigured" || saved.Contains("unconfigured") || saved.Contains("permission"))
+                            if(reason=="unconfigured" || reason.Contains("unconfigured") || reason.Contains("permission"))
                                 throw new ReaderAccessError("YouTube配信接続はH3LIVE側で準備中です。");
-                            if(saved.Contains("quota")) throw new ReaderAccessError("YouTube配信接続の利用上限に達しました。時間をおいてお試しください。");
+                            if(reason.Contains("quota")) throw new ReaderAccessError("YouTube配信接続の利用上限に達しました。時間をおいてお試しください。");
                         }
                         // Turning these codes into HttpRequestException makes the catch treat them
                         // as transient.
@@ -186,11 +186,11 @@ internal sealed class YouTubeChat {
                         Dictionary<string,object> map=Decode(body);
                         IList comments=Json.Get(map,"comments") as IList;
                         object ended=Json.Get(map,"ended"), pollAfter=Json.Get(map,"pollAfterMs");
-                        string nextCursor=Value(map,"nextCursor"), userState=Value(map,"state");
+                        string nextCursor=Value(map,"nextCursor"), chatState=Value(map,"state");
                         // If any field is missing or mistyped, the response is malformed and the
                         // loop ends.
                         if(comments==null || !(ended is bool) || !(pollAfter is int) || (int)pollAfter<1 || nextCursor.Length==0 || nextCursor.Length>100 ||
-                            (userState!="connecting" && userState!="connected" && userState!="retrying" && userState!="ended")) throw new InvalidDataException("H3LIVEのコメント応答を確認できませんでした。");
+                            (chatState!="connecting" && chatState!="connected" && chatState!="retrying" && chatState!="ended")) throw new InvalidDataException("H3LIVEのコメント応答を確認できませんでした。");
                         // For example, a server value of 250 becomes 1000, and 90000 becomes
                         // 60000.
                         failures=0; delay=Math.Max(1000,Math.Min(60000,(int)pollAfter));
@@ -198,8 +198,8 @@ internal sealed class YouTubeChat {
                         // not replayed.
                         if(cursor!=null) foreach(object row in comments) { token.ThrowIfCancellationRequested(); Deliver(row,seen,receive); }
                         cursor=nextCursor;
-                        if((bool)ended || userState=="ended") { state("配信終了"); break; }
-                        state(userState=="connected" ? "YouTube 接続済み" : userState=="retrying" ? "YouTube 再接続待ち" : "YouTube 接続中…");
+                        if((bool)ended || chatState=="ended") { state("配信終了"); break; }
+                        state(chatState=="connected" ? "YouTube 接続済み" : chatState=="retrying" ? "YouTube 再接続待ち" : "YouTube 接続中…");
                     }
                 }
             } catch(Exception error) {
