@@ -164,7 +164,7 @@ internal sealed class YouTubeChat {
                         // The body's error field picks the message, and an unreadable body leaves
                         // it empty. A 503 whose error matches none of the cases falls through to
                         // the retry below.
-                        if((code==404 || code==503)) {
+                        if(code==404 || code==503) {
                             string reason="";
                             if(response.Content!=null) {
                                 try { reason=Value(Decode(await response.Content.ReadAsStringAsync()),"error"); }

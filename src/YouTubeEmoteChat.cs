@@ -152,7 +152,7 @@ namespace CylaVik.Reader {
             try {
                 root = Json.Map(Json.Codec().DeserializeObject(json));
             } catch (ArgumentException) { return; } catch (InvalidOperationException) { return; }
-            if (!(Json.Get(root, "video") as string == video)) return;
+            if (Json.Get(root, "video") as string != video) return;
             string id = Json.Get(root, "id") as string, text = Json.Get(root, "text") as string;
             IList stamps = Json.Get(root, "stamps") as IList;
             // One stamp whose image URL fails YouTubeImage below rejects the whole packet, as do
