@@ -150,12 +150,12 @@ namespace CylaVik.Reader
                         }
                     }
                 }
-                catch (WebView2RuntimeNotFoundException first)
+                catch (WebView2RuntimeNotFoundException error)
                 {
                     // A missing runtime becomes a user-facing message only while the session is
                     // still open; after a stop it is ignored.
                     if (!session.Stopped) throw new InvalidOperationException(
-                        "Microsoft Edge WebView2 ランタイムをインストールしてから、もう一度接続してください。", first);
+                        "Microsoft Edge WebView2 ランタイムをインストールしてから、もう一度接続してください。", error);
                 }
                 catch (Exception) { if (!session.closed && !token.IsCancellationRequested) throw; }
                 finally { cancel.Dispose(); }
@@ -307,15 +307,15 @@ namespace CylaVik.Reader
                 // load.
                 if (!dialog.IsDisposed && !local.IsDisposed) core.Navigate(page.AbsoluteUri);
             }
-            catch (Exception first)
+            catch (Exception error)
             {
                 // A failure after the dialog closed is silent; otherwise the half-built view is
                 // removed before rethrowing.
                 if (dialog.IsDisposed || dialog.Disposing || local.IsDisposed) return;
                 local.Dispose();
-                if (first is WebView2RuntimeNotFoundException)
+                if (error is WebView2RuntimeNotFoundException)
                 {
-                    throw new InvalidOperationException("Microsoft Edge WebView2 ランタイムをインストールしてください。", first);
+                    throw new InvalidOperationException("Microsoft Edge WebView2 ランタイムをインストールしてください。", error);
                 }
                 throw;
             }
