@@ -177,8 +177,8 @@ namespace CylaVik.Reader {
                 // The raw item is matched on both at and token, and only the first match counts.
                 // Its alternate is remembered only if it starts with a colon and passes
                 // ValidToken.
-                foreach (object valueStamp in stamps) {
-                    Dictionary<string, object> item = Json.Map(valueStamp);
+                foreach (object raw in stamps) {
+                    Dictionary<string, object> item = Json.Map(raw);
                     if (!object.Equals(Json.Get(item, "at"), stamp.At) || !object.Equals(Json.Get(item, "token"), stamp.Token)) continue;
                     string alternate = Json.Get(item, "alternate") as string;
                     if (string.IsNullOrEmpty(alternate) || !alternate.StartsWith(":", StringComparison.Ordinal) || !EmoteText.ValidToken(alternate)) break;
