@@ -298,13 +298,13 @@ internal sealed class InlineEmoteCell : DataGridViewTextBoxCell {
 		var rect = new Rectangle(bounds.X + padding.Left + 1, bounds.Y + padding.Top + 1,
 			Math.Max(1, bounds.Width - padding.Horizontal - 4), Math.Max(1, bounds.Height - padding.Vertical - 2));
 		var color = (state & DataGridViewElementStates.Selected) != 0 ? style.SelectionForeColor : style.ForeColor;
-		var state2 = g.Save();
+		var saved = g.Save();
 		try {
 			// Clipping to the content rectangle keeps text that overflows from spilling into
 			// neighbouring cells.
 			g.SetClip(Rectangle.Intersect(clip, rect), System.Drawing.Drawing2D.CombineMode.Intersect);
 			Layout(g, style.Font, rect, parts, color, true);
-		} finally { g.Restore(state2); }
+		} finally { g.Restore(saved); }
 	}
 }
 }

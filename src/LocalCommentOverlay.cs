@@ -131,12 +131,12 @@ sealed class LocalCommentOverlay : IDisposable {
      if (peer.Structured) Queue(peer, structured); else if (!pinned) Queue(peer, legacy);
    }
  }
- bool IsOwnHost(string l) { return String.Equals(l.Trim(), "Host: " + host, StringComparison.OrdinalIgnoreCase); }
+ bool IsOwnHost(string line) { return String.Equals(line.Trim(), "Host: " + host, StringComparison.OrdinalIgnoreCase); }
  /// <summary>
  /// A missing Origin header passes, and a present one must name this exact host.
  /// </summary>
- bool IsForeignOrigin(string l) { return l.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase)
-     && !String.Equals(l.Substring(7).Trim(), "http://" + host, StringComparison.OrdinalIgnoreCase); }
+ bool IsForeignOrigin(string line) { return line.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase)
+     && !String.Equals(line.Substring(7).Trim(), "http://" + host, StringComparison.OrdinalIgnoreCase); }
  async void Serve(Peer p) { try { using (TcpClient client = p.Client)
        using (NetworkStream s = client.GetStream()) { string head = ""; using (CancellationTokenSource headTimeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token)) {
          // If the head has not fully arrived within 4 seconds, the registration closes the client.
@@ -152,15 +152,15 @@ sealed class LocalCommentOverlay : IDisposable {
        string[] lines = head.Split(new[] { "\r\n" }, StringSplitOptions.None); string[] first = lines[0].Split(' ');
        // The request must be a complete GET whose Host header matches this listener exactly.
        bool ok = head.Contains("\r\n\r\n") && first.Length == 3 && first[0] == "GET" && lines.Any(IsOwnHost) && !lines.Any(IsForeignOrigin);
-       string route0 = ok ? first[1].Split('?')[0] : "";
+       string path = ok ? first[1].Split('?')[0] : "";
        // There are two stream paths: the token API path is structured, and route plus "events" is
        // legacy.
-       bool events = route0 == "/api/live-comments/stream/" + token, overlay = ok && (events || route0 == this.route + "events");
+       bool events = path == "/api/live-comments/stream/" + token, overlay = ok && (events || path == route + "events");
        string embedded = null, contentType = "text/html; charset=utf-8";
        // NicoSettings.AssetForUrl returns null for unknown paths, and that null leads to the 404
        // below.
-       if (ok && !overlay && route0 != route) embedded = NicoSettings.AssetForUrl(route0, out contentType);
-       if (!ok || !overlay && route0 != route && embedded == null) { await Write(s, "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"); return; }
+       if (ok && !overlay && path != route) embedded = NicoSettings.AssetForUrl(path, out contentType);
+       if (!ok || !overlay && path != route && embedded == null) { await Write(s, "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"); return; }
        if (!overlay) {
          // The token and the attribute-encoded appearance JSON are substituted into the page
          // template on every request.

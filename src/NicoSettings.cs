@@ -218,7 +218,7 @@ namespace CylaVik.Reader {
             return new[] { "tiktokcdn.com", "tiktokcdn-us.com", "tiktokcdn-eu.com", "byteimg.com", "ibyteimg.com", "byteoversea.com", "ibytedtos.com" }
                 .Any(domain => url.Host == domain || url.Host.EndsWith("." + domain, StringComparison.OrdinalIgnoreCase));
         }
-        private static readonly string[] panels = { "settings.html", "settings.mjs", "renderer.css", "panel.css", "panel.mjs", "controller.mjs", "appearance.mjs", "comment-font-picker.mjs", "comment-policy.mjs", "font-labels.mjs", "youtube-speech.mjs", "lucide.min.js" };
+        private static readonly string[] pageFiles = { "settings.html", "settings.mjs", "renderer.css", "panel.css", "panel.mjs", "controller.mjs", "appearance.mjs", "comment-font-picker.mjs", "comment-policy.mjs", "font-labels.mjs", "youtube-speech.mjs", "lucide.min.js" };
         /// <summary>
         /// Embedded PNG resources with the "reader.nico." prefix, stored without its 12 characters,
         /// so they hold bare file names.
@@ -235,9 +235,9 @@ namespace CylaVik.Reader {
             Directory.CreateDirectory(dir);
             // Deletes only the files it wrote, then removes the folder without recursion; IO and
             // access errors are ignored, so a locked file leaves the folder behind.
-            Action clean = () => { try { foreach (string file in panels) File.Delete(Path.Combine(dir, file)); Directory.Delete(dir, false); } catch (IOException) { } catch (UnauthorizedAccessException) { } };
+            Action clean = () => { try { foreach (string file in pageFiles) File.Delete(Path.Combine(dir, file)); Directory.Delete(dir, false); } catch (IOException) { } catch (UnauthorizedAccessException) { } };
             dialog.FormClosed += (s, e) => clean();
-            foreach (string file in panels) File.WriteAllBytes(Path.Combine(dir, file), BrowserLiveWindow.Embedded("reader.nico." + file));
+            foreach (string file in pageFiles) File.WriteAllBytes(Path.Combine(dir, file), BrowserLiveWindow.Embedded("reader.nico." + file));
             await BrowserLiveWindow.ShowAssetPage(dialog, dir, "settings.html", profile, null, delegate(string raw, Action<string> reply) {
                 // A message that is null, oversized, has a bad id or has an unknown action gets no
                 // reply at all.

@@ -76,11 +76,11 @@ namespace CylaVik.Reader {
                     string audioId = TakeString(raw, "AudioOutputDeviceId"), audioName = TakeString(raw, "AudioOutputDeviceName");
                     // Mono's ConvertToType cannot fill arrays from parsed JSON, so the rest goes
                     // back through text.
-                    var v = codec.Deserialize<Prefs>(codec.Serialize(raw));
+                    var loaded = codec.Deserialize<Prefs>(codec.Serialize(raw));
                     // unknown or malformed enum/list fields must not brick later startups.
-                    if (v != null) { v.PitchSemitones = pitch; v.SpeedPercent = speed; v.AudioOutputDeviceId = audioId; v.AudioOutputDeviceName = audioName; }
+                    if (loaded != null) { loaded.PitchSemitones = pitch; loaded.SpeedPercent = speed; loaded.AudioOutputDeviceId = audioId; loaded.AudioOutputDeviceName = audioName; }
                     // A file without LabMode gets 0, whereas a fresh Prefs starts at 3.
-                    if (v != null && v.Engine >= 0 && v.Engine <= 2 && v.Volume >= 0 && v.Volume <= 100 && v.Selected != null && v.Selected.Length == 3) { v.Design = design; if (!raw.ContainsKey("LabMode")) v.LabMode = 0; return v; }
+                    if (loaded != null && loaded.Engine >= 0 && loaded.Engine <= 2 && loaded.Volume >= 0 && loaded.Volume <= 100 && loaded.Selected != null && loaded.Selected.Length == 3) { loaded.Design = design; if (!raw.ContainsKey("LabMode")) loaded.LabMode = 0; return loaded; }
                 }
             } catch (Exception) { } return new Prefs();
         }

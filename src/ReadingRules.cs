@@ -114,21 +114,21 @@ namespace CylaVik.Reader {
                 // One shared iterator is serialized by Gate. A missing DLL or entry point disables
                 // ICU for the rest of the process.
                 lock (Gate) { if (unavailable) return null; try {
-                    int a = 0;
-                    if (it == null) it = ubrk_open(1,"ja",IntPtr.Zero,0,ref a);
+                    int error = 0;
+                    if (it == null) it = ubrk_open(1,"ja",IntPtr.Zero,0,ref error);
                     // A positive ICU error code means failure. A failed open is also permanent,
                     // while a failed setText only returns null for this call.
-                    if (a > 0 || it.IsInvalid) { unavailable = true; return null; }
+                    if (error > 0 || it.IsInvalid) { unavailable = true; return null; }
                     // The string is pinned because ICU reads the UTF-16 buffer by address. The
                     // finally block detaches the text before unpinning, so the iterator never
                     // keeps a stale pointer.
                     GCHandle pinned = GCHandle.Alloc(s,GCHandleType.Pinned);
-                    try { ubrk_setText(it,pinned.AddrOfPinnedObject(),s.Length,ref a); if (a > 0) return null;
+                    try { ubrk_setText(it,pinned.AddrOfPinnedObject(),s.Length,ref error); if (error > 0) return null;
                         // ubrk_next yields UTF-16 offsets up to s.Length and a negative value when
                         // done.
                         var edges = new bool[s.Length + 1]; edges[0] = true; int position;
                         while ((position = ubrk_next(it)) >= 0) edges[position] = true; return edges;
-                    } finally { a = 0; ubrk_setText(it,IntPtr.Zero,0,ref a); pinned.Free(); }
+                    } finally { error = 0; ubrk_setText(it,IntPtr.Zero,0,ref error); pinned.Free(); }
                 } catch (DllNotFoundException) { unavailable = true; return null; } catch (EntryPointNotFoundException) { unavailable = true; return null; } }
             }
             /// <summary>
