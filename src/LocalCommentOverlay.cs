@@ -142,7 +142,7 @@ sealed class LocalCommentOverlay : IDisposable {
          // If the head has not fully arrived within 4 seconds, the registration closes the client.
          // The pending read then throws and is caught. Disposing the registration afterwards keeps
          // it from closing the stream later.
-         headTimeout.CancelAfter(4000); CancellationToken release = headTimeout.Token; using (release.Register(client.Close)) {
+         headTimeout.CancelAfter(4000); using (headTimeout.Token.Register(client.Close)) {
          byte[] raw = new byte[4096]; int n = 0; while (true) {
            int r = await s.ReadAsync(raw, n, raw.Length - n); if (r == 0) return; n += r;
            // Reading stops at the blank line or when the 4096-byte buffer fills. A full buffer

@@ -455,8 +455,7 @@ internal sealed class SuikaLogState {
 			});
 			return State(window);
 		case "entry-action-state":
-			var voices = Voices();
-			return new { settings = ReadEntry(prefs.Entry), voices = voices.Select(v => new { id = v.Key, name = v.Value }).ToArray() };
+			return new { settings = ReadEntry(prefs.Entry), voices = Voices().Select(v => new { id = v.Key, name = v.Value }).ToArray() };
 		case "entry-action-save":
 			EntrySave(values);
 			return new { settings = ReadEntry(prefs.Entry) };
