@@ -93,7 +93,7 @@ namespace CylaVik.Reader {
                 // At most 20 prefixes of up to 40 characters each; any control character rejects
                 // the whole list.
                 if (raw == null || raw.Count > 20) throw new ArgumentException();
-                List<string> values = new List<string>();
+                List<string> prefixes = new List<string>();
                 foreach (object item in raw) {
                     string value = item as string;
                     if (value == null || value.Length > 40 || Regex.IsMatch(value, @"[\p{Cc}]")) throw new ArgumentException();
@@ -101,9 +101,9 @@ namespace CylaVik.Reader {
                     // full-width prefix matches half-width text; empty and duplicate entries are
                     // dropped after this step.
                     value = value.Normalize(NormalizationForm.FormKC).Trim();
-                    if (value.Length > 0 && !values.Contains(value)) values.Add(value);
+                    if (value.Length > 0 && !prefixes.Contains(value)) prefixes.Add(value);
                 }
-                output["excludePrefixes"] = values.ToArray();
+                output["excludePrefixes"] = prefixes.ToArray();
             }
             return output;
         }
