@@ -206,7 +206,7 @@ namespace CylaVik.Reader{
         /// </summary>
         readonly Action<Appearance> preview,commit;internal Appearance Draft;bool syncing;
         static Label Caption(string s){return new Label{Text=s,Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleLeft,Margin=Padding.Empty};}
-        static ToneButton ActionButton(string s){var b=new ToneButton{Text=s,Dock=DockStyle.Fill,Margin=new Padding(2)};return b;}
+        static ToneButton ActionButton(string s){return new ToneButton{Text=s,Dock=DockStyle.Fill,Margin=new Padding(2)};}
         readonly ComboBox mode=new ToneCombo();readonly ToneButton[] swatches=new ToneButton[5];
         readonly TextBox hex=new TextBox();readonly Label error=new Label(),selection=new Label();
         readonly ToneButton save=new ToneButton();readonly ToolTip tips=new ToolTip();
