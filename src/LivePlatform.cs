@@ -145,15 +145,15 @@ namespace CylaVik.Reader {
             } else if (this != Nico && value.StartsWith("@", StringComparison.Ordinal)) {
                 value = value.Substring(1);
             }
-            string path2 = this == TikTok ? "/@" + value + "/live" : this == Twitch ? "/popout/" + value + "/chat"
+            string roomPath = this == TikTok ? "/@" + value + "/live" : this == Twitch ? "/popout/" + value + "/chat"
                 : this == Nico ? "/watch/" + value : "/" + value;
-            Match m = roomPattern.Match(path2);
+            Match m = roomPattern.Match(roomPath);
             // Requiring the captured group to equal the whole value rejects trailing characters
             // that the pattern's optional slash would absorb: TwitCasting "user/" builds "/user/",
             // which matches with group "user", so it is refused.
             if (!m.Success || m.Groups[1].Value != value || value == "." || value == "..")
                 return null;
-            return new Uri("https://" + Host + (this == Twitch || this == Nico ? path2.ToLowerInvariant() : path2));
+            return new Uri("https://" + Host + (this == Twitch || this == Nico ? roomPath.ToLowerInvariant() : roomPath));
         }
 
         /// <summary>
