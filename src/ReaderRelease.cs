@@ -122,11 +122,11 @@ namespace CylaVik.Reader {
         }
 
         /// <summary>
-        /// The patch made for the build <paramref name="choice"/> (see ReaderSwap.Probe), or null
+        /// The patch made for the build <paramref name="exeSha256"/> (see ReaderSwap.Probe), or null
         /// when only the full package fits.
         /// </summary>
-        internal ReaderPatch Choose(string choice) {
-            return patches.FirstOrDefault(p => string.Equals(p.From, choice, StringComparison.OrdinalIgnoreCase));
+        internal ReaderPatch Choose(string exeSha256) {
+            return patches.FirstOrDefault(p => string.Equals(p.From, exeSha256, StringComparison.OrdinalIgnoreCase));
         }
 
         internal Uri PatchUrl(ReaderPatch patch) {
