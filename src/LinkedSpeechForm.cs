@@ -25,7 +25,7 @@ namespace CylaVik.Reader {
   readonly DesktopVoiceLibrary desktop;
   readonly Prefs prefs;
   readonly Lab lab;
-  readonly Voicevox vv;
+  readonly Voicevox voicevox;
   readonly Stream output=Console.OpenStandardOutput();
   readonly object writer=new object();
   readonly CancellationTokenSource lifetime=new CancellationTokenSource();
@@ -37,7 +37,7 @@ namespace CylaVik.Reader {
   static ComboBox SelectBox(ComboBox c){c.DropDownStyle=ComboBoxStyle.DropDownList;c.Dock=DockStyle.Fill;return c;}
   internal LinkedSpeechForm(string profilePath=null,Uri voicevoxEndpoint=null,string desktopRoot=null,string runtimeRoot=null){
    profile=profilePath??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"CylaVik Comment Reader");
-   vv=new Voicevox(voicevoxEndpoint??new Uri("http://127.0.0.1:50021/")); Text="コメントリーダー · 本体連携"; Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath); ClientSize=new Size(400,150); MinimumSize=new Size(340,185);StartPosition=FormStartPosition.CenterScreen;
+   voicevox=new Voicevox(voicevoxEndpoint??new Uri("http://127.0.0.1:50021/")); Text="コメントリーダー · 本体連携"; Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath); ClientSize=new Size(400,150); MinimumSize=new Size(340,185);StartPosition=FormStartPosition.CenterScreen;
    library=new Library(profile);prefs=Prefs.Load(Path.Combine(profile,"settings.json"));desktop=new DesktopVoiceLibrary(desktopRoot,profile);lab=new Lab(runtimeRoot,"auto",Path.Combine(profile,"voice-features"));
    var grid=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(10),ColumnCount=2,RowCount=4};
    grid.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
@@ -70,7 +70,7 @@ namespace CylaVik.Reader {
    // number and changes nothing, and it leaves the loading flag to the newest call.
    int request=++revision; int kind=engine.SelectedIndex; string preferred; loading=true;voice.Items.Clear();
    import.Visible=refresh.Visible=kind==1;status.Text="声を確認中…";preferred=prefs.Selected[kind];
-   try{List<Voice> list=kind==0?await Task.Run(()=>Audio.WindowsVoices()):kind==1?await Task.Run(()=>{preferred=desktop.Preferred(preferred);return desktop.List().Concat(library.List()).ToList();}):await vv.Voices(lifetime.Token);
+   try{List<Voice> list=kind==0?await Task.Run(()=>Audio.WindowsVoices()):kind==1?await Task.Run(()=>{preferred=desktop.Preferred(preferred);return desktop.List().Concat(library.List()).ToList();}):await voicevox.Voices(lifetime.Token);
     // If the preferred id starts with "desktop:" and is not in the list, nothing is selected, so
     // the user has to choose. Any other missing id falls back to index 0, for example preferred
     // "abc" not found gives -1 from FindIndex, which becomes 0.
@@ -120,7 +120,7 @@ namespace CylaVik.Reader {
      string mode=new[]{"legacy","xvector","icl","priority"}[prefs.ModeFor(v.Id)];
      // Lab voices stream partial audio as 'P' frames, checking for cancellation before each chunk.
      // Desktop voices use the mode stored with them instead of the mode index saved in prefs.
-     byte[] data=await Task.Run(async()=>{if(kind==0)return Audio.WindowsWave(text,v.Id,c.Token);if(kind==2)return await vv.Generate(text,v,c.Token);var selected=v.DesktopMode==null?v:desktop.Get(v.Id);return await lab.Request(text,selected,selected.DesktopMode??mode,false,b=>{c.Token.ThrowIfCancellationRequested();Frame('P',id,b);},c.Token).ConfigureAwait(false);},c.Token);
+     byte[] data=await Task.Run(async()=>{if(kind==0)return Audio.WindowsWave(text,v.Id,c.Token);if(kind==2)return await voicevox.Generate(text,v,c.Token);var selected=v.DesktopMode==null?v:desktop.Get(v.Id);return await lab.Request(text,selected,selected.DesktopMode??mode,false,b=>{c.Token.ThrowIfCancellationRequested();Frame('P',id,b);},c.Token).ConfigureAwait(false);},c.Token);
      c.Token.ThrowIfCancellationRequested();
      if(data!=null)Frame('W',id,data);
      Frame('E',id,new byte[0]);
@@ -128,6 +128,6 @@ namespace CylaVik.Reader {
     }finally{current=null;active=0;c.Dispose();if(!IsDisposed)status.Text="本体からの読み上げ待機中";}
    }catch(IOException){Close();}catch(ObjectDisposedException){}
   }
-  protected override void OnFormClosing(FormClosingEventArgs e){lifetime.Cancel();Cancel();lab.Dispose();vv.Dispose();base.OnFormClosing(e);}
+  protected override void OnFormClosing(FormClosingEventArgs e){lifetime.Cancel();Cancel();lab.Dispose();voicevox.Dispose();base.OnFormClosing(e);}
  }
 }
