@@ -92,14 +92,12 @@ namespace CylaVik.Reader {
    // The decoder throws on invalid UTF-8. Like any other exception, that ends the loop, and the
    // finally block closes the window.
    try{using(var input=new StreamReader(Console.OpenStandardInput(),new System.Text.UTF8Encoding(false,true))){string line;while((line=input.ReadLine())!=null){
-    Action done = null;
-    Action show = null;
     if(line.Length>4096)break;var m=Json.Map(Json.Codec().DeserializeObject(line));object id=Json.Get(m,"id");var op=Json.Get(m,"op") as string;
     // A line over 4096 characters, an id that is not a positive integer, an unknown op, or read
     // text that is blank or over 180 characters stops all input.
     if(!(id is int)||(int)id<=0)break;
-    if(op=="show"){if(show==null)show=delegate{if(WindowState==FormWindowState.Minimized)WindowState=FormWindowState.Normal;Activate();};BeginInvoke(show);}
-    else if(op=="cancel"){if(done==null)done=delegate{if(active==(int)id)Cancel();};Invoke(done);}
+    if(op=="show")BeginInvoke(new Action(delegate{if(WindowState==FormWindowState.Minimized)WindowState=FormWindowState.Normal;Activate();}));
+    else if(op=="cancel")Invoke(new Action(delegate{if(active==(int)id)Cancel();}));
     else{var text=Json.Get(m,"text") as string;if(op!="read"||string.IsNullOrWhiteSpace(text)||text.Length>180)break;Invoke(new Action(()=>ReadOne((int)id,text)));}
    }}}catch(Exception){}
    finally{try{BeginInvoke(new Action(Close));}catch(InvalidOperationException){}}
