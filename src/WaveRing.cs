@@ -39,8 +39,8 @@ namespace CylaVik.Reader
         /// Offsets within the unmanaged header, computed once so Write can patch a buffer's length
         /// and read its flags in place.
         /// </summary>
-        private static readonly int Len;
-        private static readonly int Flags;
+        private static readonly int LengthOffset;
+        private static readonly int FlagsOffset;
         private static readonly uint Size;
         private readonly IntPtr[] headers = new IntPtr[Slots], buffers = new IntPtr[Slots];
         private readonly bool[] used = new bool[Slots], prepared = new bool[Slots];
@@ -65,9 +65,8 @@ namespace CylaVik.Reader
             IntPtr h, ref Position pos, uint size);
         static WaveRing()
         {
-            IntPtr a = Marshal.OffsetOf(typeof(Header), "length");
-            Len = a.ToInt32();
-            Flags = Marshal.OffsetOf(typeof(Header), "flags").ToInt32();
+            LengthOffset = Marshal.OffsetOf(typeof(Header), "length").ToInt32();
+            FlagsOffset = Marshal.OffsetOf(typeof(Header), "flags").ToInt32();
             Size = (uint)Marshal.SizeOf(typeof(Header));
         }
 
@@ -150,7 +149,7 @@ namespace CylaVik.Reader
         {
             // Busy means queued and the lowest flag bit not yet set by the driver; a never-used
             // slot is free.
-            return used[i] && (Marshal.ReadInt32(headers[i], Flags) & 1) == 0;
+            return used[i] && (Marshal.ReadInt32(headers[i], FlagsOffset) & 1) == 0;
         }
 
         private bool HasAudio()
@@ -212,7 +211,7 @@ namespace CylaVik.Reader
                     Marshal.Copy(scratch, 0, buffers[slot], length);
                 }
                 else Marshal.Copy(pcm, at, buffers[slot], length);
-                Marshal.WriteInt32(headers[slot], Len, length);
+                Marshal.WriteInt32(headers[slot], LengthOffset, length);
                 Check(waveOutWrite(device, headers[slot], Size));
                 used[slot] = true;
                 slot = (slot + 1) % Slots;
