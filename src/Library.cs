@@ -51,7 +51,7 @@ namespace CylaVik.Reader {
         private static Voice Decode(byte[] b) {
             // The RIFF size field must equal the file length minus 8, so bytes after the declared
             // RIFF body are rejected.
-            Require(b.Length >= 44 && Encoding.ASCII.GetString(b, 0, 4) == "RIFF" && (uint)BitConverter.ToUInt32(b, 4) == (uint)(b.Length - 8) && Encoding.ASCII.GetString(b, 8, 4) == "WAVE");
+            Require(b.Length >= 44 && Encoding.ASCII.GetString(b, 0, 4) == "RIFF" && BitConverter.ToUInt32(b, 4) == (uint)(b.Length - 8) && Encoding.ASCII.GetString(b, 8, 4) == "WAVE");
             var ch = new Dictionary<string, ArraySegment<byte>>();
             int p = 12;
             while (p < b.Length) {
