@@ -105,8 +105,8 @@ namespace CylaVik.Reader {
             // The Id hashes the original bytes, including skipped chunks, not the rebuilt body.
             // Two files with the same audio but different extra chunks therefore get different
             // Ids.
-            string id2 = Sha(b);
-            return new Voice { Id = id2, Hash = id2, Name = name, Transcript = transcript, Pitch = (int)pitch, Speed = speed };
+            string hash = Sha(b);
+            return new Voice { Id = hash, Hash = hash, Name = name, Transcript = transcript, Pitch = (int)pitch, Speed = speed };
         }
 
         internal Voice Inspect(string file) { return Decode(Read(file)); }
