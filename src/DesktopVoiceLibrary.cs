@@ -119,19 +119,19 @@ namespace CylaVik.Reader
             // tests also reject NaN.
             if (pitch != Math.Truncate(pitch) || Math.Abs(pitch) > 12 ||
                 !(speed >= 0.5) || !(speed <= 2.0)) throw new InvalidDataException();
-            string clone = Json.Get(m, "readingMode") as string;
+            string mode = Json.Get(m, "readingMode") as string;
             // Known modes pass through, reference is stored as icl, and a missing or unknown mode
             // becomes legacy.
-            switch (clone)
+            switch (mode)
             {
                 case "icl": case "xvector": case "priority": break;
-                case "reference": clone = "icl"; break;
-                default: clone = "legacy"; break;
+                case "reference": mode = "icl"; break;
+                default: mode = "legacy"; break;
             }
             return new Voice {
                 Id = key, Name = name, Reference = wav,
                 Transcript = transcript, Hash = hash,
-                Pitch = (int)pitch, Speed = speed, DesktopMode = clone
+                Pitch = (int)pitch, Speed = speed, DesktopMode = mode
             };
         }
 
