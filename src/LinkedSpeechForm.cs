@@ -84,7 +84,7 @@ namespace CylaVik.Reader {
   /// </summary>
   void Frame(char tag,int id,byte[] bytes){lock(writer){
    output.WriteByte((byte)tag);
-   var i=BitConverter.GetBytes(id);output.Write(i,0,4);
+   var idBytes=BitConverter.GetBytes(id);output.Write(idBytes,0,4);
    var length=BitConverter.GetBytes(bytes.Length);output.Write(length,0,4);
    output.Write(bytes,0,bytes.Length);
    output.Flush();}}
