@@ -77,11 +77,11 @@ namespace CylaVik.Reader
                     foreach (object styleItem in (object[])Json.Get(speaker, "styles"))
                     {
                         Dictionary<string, object> style = Json.Map(styleItem);
-                        string type = Json.First(Json.Get(style, "type"));
+                        string type = Json.Text(Json.Get(style, "type"));
                         // A style is kept when its type reads as empty or as "talk"; every other
                         // type is skipped.
                         if (type != "" && type != "talk") { continue; }
-                        result.Add(new Voice { Id = Json.First(Json.Get(style, "id")), Name = Json.First(Json.Get(speaker, "name")) + " / " + Json.First(Json.Get(style, "name")) });
+                        result.Add(new Voice { Id = Json.Text(Json.Get(style, "id")), Name = Json.Text(Json.Get(speaker, "name")) + " / " + Json.Text(Json.Get(style, "name")) });
                     }
                 }
                 return result;

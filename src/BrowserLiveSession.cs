@@ -471,7 +471,7 @@ namespace CylaVik.Reader
             if (liveKind != "chat" && (platform != LivePlatform.TikTok || (liveKind != "gift" && liveKind != "pin"))) return null;
             string text = Json.Get(data, "text") as string;
             if (string.IsNullOrWhiteSpace(text)) return null;
-            string id = Json.Limit(Json.First(Json.Get(data, "id")), 255);
+            string id = Json.Limit(Json.Text(Json.Get(data, "id")), 255);
             // Only ids starting with msg: or gift: are deduplicated; pins and ids with other
             // prefixes are passed through every time they arrive.
             if (liveKind != "pin" && (id.StartsWith("msg:", StringComparison.Ordinal)
@@ -489,12 +489,12 @@ namespace CylaVik.Reader
             return new Comment {
                 LiveKind = liveKind, Text = text,
                 Stamps = EmoteText.ParsePacket(text, Json.Get(data, "stamps"), platform.Name),
-                Name = Json.Limit(Json.First(Json.Get(data, "name"), "匿名"), 100),
+                Name = Json.Limit(Json.Text(Json.Get(data, "name"), "匿名"), 100),
                 Room = (platform == LivePlatform.TikTok ? "@" : "") + platform.RoomId(live),
                 Source = platform.Name, Id = id,
-                ListenerId = Json.Limit(Json.First(Json.Get(data, "listenerId")), 200),
+                ListenerId = Json.Limit(Json.Text(Json.Get(data, "listenerId")), 200),
                 AvatarUrl = SuikaLogState.ImageUrl(Json.Get(data, "avatarUrl") as string),
-                GiftName = liveKind == "gift" ? Json.Limit(Json.First(Json.Get(data, "giftName")), 160) : null,
+                GiftName = liveKind == "gift" ? Json.Limit(Json.Text(Json.Get(data, "giftName")), 160) : null,
                 GiftImageUrl = liveKind == "gift" ? SuikaLogState.ImageUrl(Json.Get(data, "giftImageUrl") as string) : null,
                 GiftQuantity = liveKind == "gift" ? IntegerField(data, "count", 1) : null,
                 GiftUnitCoins = liveKind == "gift" ? IntegerField(data, "unitCoins", 0) : null

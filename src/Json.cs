@@ -37,7 +37,7 @@ namespace CylaVik.Reader {
         /// number uses the invariant culture, so the id 3 gives "3"; objects and arrays count as
         /// missing.
         /// </summary>
-        internal static string First(object value, string fallback = "") {
+        internal static string Text(object value, string fallback = "") {
             string text = value as string;
             if (value is bool) text = (bool)value ? "true" : "false";
             else if (value is IFormattable) text = ((IFormattable)value).ToString(null, CultureInfo.InvariantCulture);

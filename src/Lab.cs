@@ -240,8 +240,8 @@ namespace CylaVik.Reader
                             // finished request; these properties keep their values until the next
                             // end frame.
                             var r = Json.Map(Json.Codec().DeserializeObject(Encoding.UTF8.GetString(body)));
-                            LastRoute = Json.First(Json.Get(r, "route"));
-                            Device = Json.First(Json.Get(r, "device"));
+                            LastRoute = Json.Text(Json.Get(r, "route"));
+                            Device = Json.Text(Json.Get(r, "device"));
                             ElapsedMs = Convert.ToInt32(Json.Get(r, "elapsedMs"));
                             if (!prepare && total == 0) throw new InvalidDataException();
                             return wav;

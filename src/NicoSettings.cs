@@ -246,9 +246,9 @@ namespace CylaVik.Reader {
                 string id = "";
                 try {
                     Dictionary<string, object> msg = Json.Map(serializer.DeserializeObject(raw));
-                    id = Json.First(Json.Get(msg, "id"));
+                    id = Json.Text(Json.Get(msg, "id"));
                     if (!Regex.IsMatch(id, @"\A\d{1,8}\z")) return;
-                    string action = Json.First(Json.Get(msg, "action"));
+                    string action = Json.Text(Json.Get(msg, "action"));
                     object result;
                     switch (action) {
                     case "close":

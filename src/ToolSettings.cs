@@ -129,7 +129,7 @@ internal sealed class YouTubeChat {
         Dictionary<string,object> item=Json.Map(row); if(item==null) return;
         string id=Value(item,"id"), text=Json.Limit(Value(item,"text"),500);
         if(id.Length==0 || id.Length>512 || text.Length==0 || !seen.Accept(id,DateTime.UtcNow)) return;
-        receive(new Comment{ Source="YouTube",Id=id,Name=Json.Limit(Json.First(Value(item,"name"),"匿名"),100),
+        receive(new Comment{ Source="YouTube",Id=id,Name=Json.Limit(Json.Text(Value(item,"name"),"匿名"),100),
             ListenerId=Json.Limit(Value(item,"listenerId"),200),
             AvatarUrl=Json.Limit(Value(item,"avatarUrl"),3200),Text=text,Stamps=EmoteText.Parse(text,null)});
     }
