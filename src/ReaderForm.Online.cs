@@ -38,10 +38,10 @@ internal sealed partial class ReaderForm : Form
                 // 90000 ms means probe, download, verify and start together get 90 seconds.
                 life.CancelAfter(90000);
                 string target = System.Windows.Forms.Application.ExecutablePath;
-                string choice = await Task.Run(() => ReaderSwap.Probe(target), life.Token);
+                string exeSha256 = await Task.Run(() => ReaderSwap.Probe(target), life.Token);
                 // A null patch means the full package, so both the URL and the expected size below
                 // switch to `Package` and `ZipSize`.
-                ReaderPatch patch = release.Choose(choice);
+                ReaderPatch patch = release.Choose(exeSha256);
                 Notice(patch == null ? "完全版を取得中…" : "変更分だけを取得中…");
                 byte[] zip = await ReaderRelease.Fetch(
                     updateClient,

@@ -368,16 +368,16 @@ namespace CylaVik.Reader {
             bool started = false;
             foreach (var item in slots) {
                 if (item.Connection != null) { started = true; continue; }
-                var item_platform = SelectedPlatform(item);
-                string item_box = SavedRoom(item, item_platform), item_video = null; Uri item_bot = null;
+                var platform = SelectedPlatform(item);
+                string room = SavedRoom(item, platform), video = null; Uri address = null;
                 // Without a YouTube listener, a YouTube panel counts as started when it is the
                 // clicked panel or has a saved room, so the settings dialog does not open; only
                 // the clicked panel gets the notice.
-                if (item_platform == (object)LivePlatform.YouTube) { if (listenYouTube == null) {
-                    if (item == slot || !string.IsNullOrEmpty(item_box)) { started = true; if (item == slot) { Note("YouTube接続は準備中です。"); } }
-                    continue; } item_video = YouTubeChat.VideoId(item_box); }
-                else { item_bot = item_platform.Address(item_box); }
-                if (item_bot != null || item_video != null) { started = true; Connect(item, item_platform, item_bot, item_video, prompts); }
+                if (platform == LivePlatform.YouTube) { if (listenYouTube == null) {
+                    if (item == slot || !string.IsNullOrEmpty(room)) { started = true; if (item == slot) { Note("YouTube接続は準備中です。"); } }
+                    continue; } video = YouTubeChat.VideoId(room); }
+                else { address = platform.Address(room); }
+                if (address != null || video != null) { started = true; Connect(item, platform, address, video, prompts); }
             }
             // When no panel had a usable address, the clicked panel's browser settings open
             // instead.
